@@ -1,0 +1,91 @@
+using System;
+using System.Text;
+
+// 类名：HealthHelper
+// 文件功能描述：健康助手类
+namespace FENRODOR.XF.Core.Utility
+{
+    public sealed partial class HealthHelper
+    {
+        /// <summary>
+        /// 核酸检测助手类
+        /// </summary>
+        public class NucleicAcidEntity
+        {
+            /// <summary>机构名称</summary>
+            public string NucleicAcidName { get; set; }
+            /// <summary>检测时间</summary>
+            public DateTime? NucleicAcidTime { get; set; }
+            /// <summary>检测结果</summary>
+            public string NucleicAcidResult { get; set; }
+        }
+
+        /// <summary>
+        /// 获取核酸数据（大数据局）
+        /// </summary>
+        /// <param name="requestUrl"></param>
+        /// <param name="appKey"></param>
+        /// <param name="requestSecret"></param>
+        /// <param name="idCard"></param>
+        /// <param name="errorCode"></param>
+        /// <param name="requestTimeout"></param>
+        /// <returns></returns>
+        public static NucleicAcidEntity GetNucleicAcidByDSJ(string requestUrl, string appKey, string requestSecret, string idCard, out string errorCode, int requestTimeout = 2000)
+        {
+            errorCode = string.Empty;
+            // Any empty argument returns null with errorCode empty and nothing logged.
+            if (!string.IsNullOrEmpty(requestUrl) && !string.IsNullOrEmpty(appKey) && !string.IsNullOrEmpty(requestSecret) && !string.IsNullOrEmpty(idCard))
+            {
+                // Upper-casing makes a trailing check letter match however the caller typed it,
+                // and the logs show this form.
+                idCard = idCard.ToUpper();
+                var url = requestUrl + "/gateway/api/001003001/dataSharing/8fGO7c2lb5S13Q0a.htm";
+                var times = DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true).ToString();
+                // The sign is the MD5 of appKey, secret and timestamp joined with no separator,
+                // and the same times string is sent as requestTime so the gateway can rebuild it.
+                var sign = new MD5Helper().Encrypt(appKey + requestSecret + times);
+                // The 120000 passed here is the timeout actually used; requestTimeout is never
+                // read, so its 2000 default has no effect. The ID number goes into the query
+                // string unencoded.
+                var reason = RequestHelper.GetUrl(url + "?appKey=" + appKey + "&requestTime=" + times + "&idcardNo=" + idCard + "&sign=" + sign, null, 120000, "UTF-8", false);
+                // An empty response likewise returns null without a log entry.
+                if (!string.IsNullOrEmpty(reason))
+                {
+                    dynamic obj = JsonHelper.Deserialize<object>(reason);
+                    if (obj != null && JsonHelper.GetString(obj, "code") == "00")
+                    {
+                        dynamic callback = JsonHelper.GetDynamic(JsonHelper.GetDynamic(obj, "datas"), "data");
+                        if (callback != null)
+                        {
+                            string name = JsonHelper.GetString(callback, "jgmc");
+                            DateTime? nucleicAcidTime = JsonHelper.GetDateTime(callback, "checktime");
+                            string result = JsonHelper.GetString(callback, "result");
+                            // All three fields must be present, otherwise the record is logged and
+                            // null is returned.
+                            if (!string.IsNullOrEmpty(name) && nucleicAcidTime != null && !string.IsNullOrEmpty(result))
+                            {
+                                return new NucleicAcidEntity { NucleicAcidName = name, NucleicAcidTime = nucleicAcidTime, NucleicAcidResult = result };
+                            }
+                            else
+                            {
+                                LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                            }
+                        }
+                        else
+                        {
+                            LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                        }
+                    }
+                    else
+                    {
+                        // Reached also when obj is null, so errorCode may stay empty; only this
+                        // branch sets it, other failures leave it empty.
+                        errorCode = JsonHelper.GetString(obj, "code");
+                        LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                    }
+                }
+            }
+            return null;
+        }
+    }
+}
