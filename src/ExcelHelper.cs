@@ -1,4 +1,3 @@
-using FENRODOR.XF.Core.Utility.Crypto;
 using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;

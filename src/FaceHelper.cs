@@ -1,4 +1,3 @@
-using FENRODOR.XF.Core.Utility.Crypto;
 using FENRODOR.XF.Core.Utility.Sdk;
 using System;
 using System.Collections.Generic;

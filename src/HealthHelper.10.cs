@@ -6,7 +6,6 @@ using System.Text;
 using Newtonsoft.Json;
 using System.Data;
 using System.Dynamic;
-using FENRODOR.XF.Core.Utility.ECommerce.PDD;
 using ICSharpCode.SharpZipLib.Zip;
 using HtmlAgilityPack;
 using NPOI.HSSF.UserModel;

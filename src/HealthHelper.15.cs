@@ -12,7 +12,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <summary>
         /// 获取健康码返回结果
         /// </summary>
-        public sealed class HealthCodeEntity
+        public sealed partial class HealthCodeEntity
         {
             /// <summary>
             /// 健康码Base64

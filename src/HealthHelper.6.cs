@@ -8,7 +8,7 @@ namespace FENRODOR.XF.Core.Utility
     /// <summary>
     /// 获取通行状态码 帮助类
     /// </summary>
-    public sealed class HealthHelper
+    public sealed partial class HealthHelper
     {
         /// <summary>
         /// 发送通行状态码 短信

@@ -8,19 +8,6 @@ namespace FENRODOR.XF.Core.Utility
     public sealed partial class HealthHelper
     {
         /// <summary>
-        /// 核酸检测助手类
-        /// </summary>
-        public class NucleicAcidEntity
-        {
-            /// <summary>机构名称</summary>
-            public string NucleicAcidName { get; set; }
-            /// <summary>检测时间</summary>
-            public DateTime? NucleicAcidTime { get; set; }
-            /// <summary>检测结果</summary>
-            public string NucleicAcidResult { get; set; }
-        }
-
-        /// <summary>
         /// 获取核酸数据（大数据局）
         /// </summary>
         /// <param name="requestUrl"></param>

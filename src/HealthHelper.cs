@@ -7,7 +7,7 @@ namespace FENRODOR.XF.Core.Utility
     /// <summary>
     /// 健康码工具类
     /// </summary>
-    public sealed class HealthHelper
+    public sealed partial class HealthHelper
     {
         /// <summary>
         /// 通过身份证获取健康码
