@@ -48,8 +48,8 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns>返回对应的XML格式的公钥。</returns>
         private static string ConvertToXmlForPublicKey(string publicKey)
         {
-            RsaKeyParameters rsaPublicKey = (RsaKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
-            return string.Format("<RSAKeyValue><Modulus>{0}</Modulus><Exponent>{1}</Exponent></RSAKeyValue>", Convert.ToBase64String(rsaPublicKey.Modulus.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPublicKey.Exponent.ToByteArrayUnsigned()));
+            DsaPublicKeyParameters dsaPublicKey = (DsaPublicKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
+            return string.Format("<DSAKeyValue><P>{0}</P><Q>{1}</Q><G>{2}</G><Y>{3}</Y></DSAKeyValue>", Convert.ToBase64String(dsaPublicKey.Parameters.P.ToByteArrayUnsigned()), Convert.ToBase64String(dsaPublicKey.Parameters.Q.ToByteArrayUnsigned()), Convert.ToBase64String(dsaPublicKey.Parameters.G.ToByteArrayUnsigned()), Convert.ToBase64String(dsaPublicKey.Y.ToByteArrayUnsigned()));
         }
 
         /// <summary>
@@ -59,8 +59,9 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns>返回对应的XML格式的私钥。</returns>
         private static string ConvertToXmlForPrivateKey(string privateKey)
         {
-            RsaPrivateCrtKeyParameters rsaPrivateKey = (RsaPrivateCrtKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(privateKey));
-            return string.Format("<RSAKeyValue><Modulus>{0}</Modulus><Exponent>{1}</Exponent><P>{2}</P><Q>{3}</Q><DP>{4}</DP><DQ>{5}</DQ><InverseQ>{6}</InverseQ><D>{7}</D></RSAKeyValue>", Convert.ToBase64String(rsaPrivateKey.Modulus.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.PublicExponent.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.P.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.Q.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.DP.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.DQ.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.QInv.ToByteArrayUnsigned()), Convert.ToBase64String(rsaPrivateKey.Exponent.ToByteArrayUnsigned()));
+            DsaPrivateKeyParameters dsaPrivateKey = (DsaPrivateKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(privateKey));
+            DsaParameters parameters = dsaPrivateKey.Parameters;
+            return string.Format("<DSAKeyValue><P>{0}</P><Q>{1}</Q><G>{2}</G><Y>{3}</Y><X>{4}</X></DSAKeyValue>", Convert.ToBase64String(parameters.P.ToByteArrayUnsigned()), Convert.ToBase64String(parameters.Q.ToByteArrayUnsigned()), Convert.ToBase64String(parameters.G.ToByteArrayUnsigned()), Convert.ToBase64String(parameters.G.ModPow(dsaPrivateKey.X, parameters.P).ToByteArrayUnsigned()), Convert.ToBase64String(dsaPrivateKey.X.ToByteArrayUnsigned()));
         }
 
         #endregion
