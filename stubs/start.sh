@@ -43,4 +43,10 @@ for _ in $(seq 1 100); do
 done
 curl -sf http://127.0.0.1:5080/alive >/dev/null || { cat gateways.log; echo "Gateways did not start"; exit 1; }
 
+# redis-server on 127.0.0.1:6379
+if ! redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1; then
+  redis-server --bind 127.0.0.1 --port 6379 --daemonize yes --save "" --appendonly no --dir "$state" --logfile "$state/redis.log"
+  for _ in $(seq 1 50); do redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1 && break; sleep 0.1; done
+fi
+
 echo "stand-ins started"
