@@ -31,6 +31,12 @@ namespace Example
             }
 
             dynamic json = JsonHelper.Deserialize<dynamic>("{\"code\":0,\"data\":{\"Jkm\":\"green\",\"time\":\"2026-12-14 08:00:00\"}}");
+            var browser = new Browser(CookieHost.Create());
+            Console.WriteLine("Cookie set: " + browser.Get("action=set&name=user&value=zhangsan"));
+            Console.WriteLine("Cookie read on the next request: " + browser.Get("action=get&name=user"));
+            browser.Get("action=delete&name=user");
+            Console.WriteLine("Cookie after delete: '" + browser.Get("action=get&name=user") + "'");
+
             Console.WriteLine("JSON: code " + JsonHelper.GetInt(json, "code", -1) + ", colour " + JsonHelper.GetString(JsonHelper.GetDynamic(json, "data"), "Jkm") + ", at " + JsonHelper.GetDateTime(JsonHelper.GetDynamic(json, "data"), "time"));
         }
     }

@@ -49,4 +49,27 @@ if ! redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1; then
   for _ in $(seq 1 50); do redis-cli -h 127.0.0.1 -p 6379 ping >/dev/null 2>&1 && break; sleep 0.1; done
 fi
 
+# vsftpd on 127.0.0.1:21, anonymous read of stubs/.generated/ftp
+mkdir -p "$state/ftp" /var/run/vsftpd/empty
+cat > vsftpd.conf <<CONF
+listen=YES
+listen_ipv6=NO
+listen_address=127.0.0.1
+anonymous_enable=YES
+no_anon_password=YES
+anon_root=$state/ftp
+local_enable=NO
+write_enable=NO
+seccomp_sandbox=NO
+pasv_enable=YES
+pasv_address=127.0.0.1
+pasv_min_port=40000
+pasv_max_port=40100
+secure_chroot_dir=/var/run/vsftpd/empty
+background=YES
+CONF
+pkill -f "vsftpd $state/vsftpd.conf" 2>/dev/null || true
+sleep 0.2
+vsftpd "$state/vsftpd.conf"
+
 echo "stand-ins started"

@@ -47,6 +47,7 @@ public static class Program
         var app = builder.Build();
         app.MapGet("/alive", () => "ok");
         Health.Map(app);
+        FileServer.Map(app);
         app.Run();
     }
 
