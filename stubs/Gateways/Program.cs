@@ -48,6 +48,7 @@ public static class Program
         app.MapGet("/alive", () => "ok");
         Health.Map(app);
         FileServer.Map(app);
+        Payments.Map(app);
         app.Run();
     }
 
