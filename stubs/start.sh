@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-ins the tests reach, all on 127.0.0.1 (idempotent; a second run replaces them):
 # key and certificate material in stubs/.generated (ignored), the local CA trusted by the system and
-# Mono, the gateway host names mapped to 127.0.0.1, stubs/Gateways, redis-server and vsftpd.
+# Mono, the gateway host names mapped to 127.0.0.1, stubs/Gateways, redis-server and vsftpd; and
+# builds the face engine stand-in.
 set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
 state="$stubs/.generated"
@@ -100,5 +101,8 @@ CONF
 pkill -f "vsftpd $state/vsftpd.conf" 2>/dev/null || true
 sleep 0.2
 vsftpd "$state/vsftpd.conf"
+
+# The face engine stand-in, copied beside the test assembly by its project.
+gcc -shared -fPIC -O2 -Wall -o "$state/libarcsoft_face_engine.so" "$stubs/FaceEngine/face_engine.c" -lm
 
 echo "stand-ins started"
