@@ -61,7 +61,7 @@ done
 
 # stubs/Gateways
 [ -f gateways.pid ] && kill "$(cat gateways.pid)" 2>/dev/null || true
-pkill -f "$state/gateways/Gateways.dll" 2>/dev/null || true
+pkill -f "gateways/Gateways.dll" 2>/dev/null || true
 rm -f gateways.pid
 for _ in $(seq 1 50); do curl -s http://127.0.0.1:5080/alive >/dev/null 2>&1 || break; sleep 0.1; done
 dotnet build "$stubs/Gateways/Gateways.csproj" -c Release -o "$state/gateways" -v q -nologo >gateways-build.log 2>&1 || { cat gateways-build.log; exit 1; }
@@ -98,7 +98,7 @@ pasv_max_port=40100
 secure_chroot_dir=/var/run/vsftpd/empty
 background=YES
 CONF
-pkill -f "vsftpd $state/vsftpd.conf" 2>/dev/null || true
+pkill -f "vsftpd .*stubs/.generated/vsftpd.conf" 2>/dev/null || true
 sleep 0.2
 vsftpd "$state/vsftpd.conf"
 
