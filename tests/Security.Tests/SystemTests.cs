@@ -54,17 +54,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void LogHelper_WritesToTheTargetTheCallerSets()
-        {
-            var target = new MemoryTarget { Layout = "${level}|${message}" };
-            SimpleConfigurator.ConfigureForTargetLogging(target, LogLevel.Info);
-            LogHelper.Debug("hidden");
-            LogHelper.Warn("退款订单时接口异常");
-            LogHelper.Error(42);
-            Assert.Equal(new[] { "Warn|退款订单时接口异常", "Error|42" }, target.Logs);
-        }
-
-        [Fact]
         public void CacheHelper_StoresListsExpiresAndDeletes()
         {
             CacheHelper.SetCache("security-key", new[] { 1, 2 });
@@ -125,6 +114,27 @@ namespace Security.Tests
             }
             Assert.Equal("ran", File.ReadAllText(marker).Trim());
             File.Delete(marker);
+        }
+    }
+
+    // NLog's configuration is the process's: nothing else may log while this runs.
+    [CollectionDefinition("Logging", DisableParallelization = true)]
+    public class LoggingCollection
+    {
+    }
+
+    [Collection("Logging")]
+    public class LogTests
+    {
+        [Fact]
+        public void LogHelper_WritesToTheTargetTheCallerSets()
+        {
+            var target = new MemoryTarget { Layout = "${level}|${message}" };
+            SimpleConfigurator.ConfigureForTargetLogging(target, LogLevel.Info);
+            LogHelper.Debug("hidden");
+            LogHelper.Warn("退款订单时接口异常");
+            LogHelper.Error(42);
+            Assert.Equal(new[] { "Warn|退款订单时接口异常", "Error|42" }, target.Logs);
         }
     }
 }
