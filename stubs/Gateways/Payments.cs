@@ -239,15 +239,8 @@ public static class Payments
     {
         MapAllinpay(app, "pay", (fields, reply) =>
         {
-            var order = Orders.GetOrAdd($"allinpay/{fields["cusid"]}/{fields["reqsn"]}", _ => new Order { TradeNo = NewNo("1") });
-            lock (order)
-            {
-                order.Amount = long.Parse(fields["trxamt"]);
-            }
-            reply["trxid"] = order.TradeNo;
-            reply["reqsn"] = fields["reqsn"];
-            reply["trxstatus"] = "0000";
-            reply["payinfo"] = "https://vsp.allinpay.com/apiweb/qrpay?paytype=" + fields["paytype"] + "&trxid=" + order.TradeNo;
+            string trxId = AllinpayOrder(fields, reply, "0000");
+            reply["payinfo"] = "https://vsp.allinpay.com/apiweb/qrpay?paytype=" + fields["paytype"] + "&trxid=" + trxId;
         });
         MapAllinpay(app, "scanqrpay", (fields, reply) =>
         {
@@ -258,14 +251,7 @@ public static class Payments
                 reply["errmsg"] = "付款码无效";
                 return;
             }
-            var order = Orders.GetOrAdd($"allinpay/{fields["cusid"]}/{fields["reqsn"]}", _ => new Order { TradeNo = NewNo("1") });
-            lock (order)
-            {
-                order.Amount = long.Parse(fields["trxamt"]);
-            }
-            reply["trxid"] = order.TradeNo;
-            reply["reqsn"] = fields["reqsn"];
-            reply["trxstatus"] = "2000";
+            AllinpayOrder(fields, reply, "2000");
         });
         MapAllinpay(app, "refund", (fields, reply) =>
         {
@@ -308,6 +294,20 @@ public static class Payments
                 reply["fintime"] = order.PaidAt.ToString("yyyyMMddHHmmss");
             }
         });
+    }
+
+    // Records an unpaid order of reqsn for trxamt and answers it with the given status.
+    private static string AllinpayOrder(Dictionary<string, string> fields, SortedDictionary<string, string> reply, string status)
+    {
+        var order = Orders.GetOrAdd($"allinpay/{fields["cusid"]}/{fields["reqsn"]}", _ => new Order { TradeNo = NewNo("1") });
+        lock (order)
+        {
+            order.Amount = long.Parse(fields["trxamt"]);
+        }
+        reply["trxid"] = order.TradeNo;
+        reply["reqsn"] = fields["reqsn"];
+        reply["trxstatus"] = status;
+        return order.TradeNo;
     }
 
     private static void MapAllinpay(WebApplication app, string name, Action<Dictionary<string, string>, SortedDictionary<string, string>> answer)
