@@ -57,17 +57,22 @@ namespace Security.Tests
             Assert.StartsWith("<RSAKeyValue>", xmlPrivateKey);
         }
 
-        [Fact]
-        public void Dsa_SignsWithPrivateKey_AndVerifiesWithPublicKey()
+        // A DSA key pair as base64 PKCS#8 and X.509 SubjectPublicKeyInfo, as Java writes them.
+        internal static void CreateDsaKey(out string publicKey, out string privateKey)
         {
             var parameters = new DsaParametersGenerator();
             parameters.Init(1024, 80, new SecureRandom());
             var generator = new DsaKeyPairGenerator();
             generator.Init(new DsaKeyGenerationParameters(new SecureRandom(), parameters.GenerateParameters()));
             var pair = generator.GenerateKeyPair();
-            string privateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded());
-            string publicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
+            privateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded());
+            publicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
+        }
 
+        [Fact]
+        public void Dsa_SignsWithPrivateKey_AndVerifiesWithPublicKey()
+        {
+            CreateDsaKey(out string publicKey, out string privateKey);
             string signature = DSAHelper.Sign(privateKey, "appId=1&amount=2");
             Assert.True(DSAHelper.Verify(publicKey, "appId=1&amount=2", signature));
             Assert.False(DSAHelper.Verify(publicKey, "appId=1&amount=3", signature));

@@ -178,13 +178,7 @@ namespace Security.Tests
             Assert.True(XcPayHelper.CheckNotify(notify, XcKey));
             Assert.False(XcPayHelper.CheckNotify(notify, "other-key"));
 
-            var generator = new Org.BouncyCastle.Crypto.Generators.DsaParametersGenerator();
-            generator.Init(1024, 80, new Org.BouncyCastle.Security.SecureRandom());
-            var keys = new Org.BouncyCastle.Crypto.Generators.DsaKeyPairGenerator();
-            keys.Init(new Org.BouncyCastle.Crypto.Parameters.DsaKeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), generator.GenerateParameters()));
-            var pair = keys.GenerateKeyPair();
-            string privateKey = Convert.ToBase64String(Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded());
-            string publicKey = Convert.ToBase64String(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
+            CryptoTests.CreateDsaKey(out string publicKey, out string privateKey);
             notify["sign_type"] = "DSA";
             notify["sign"] = DSAHelper.Sign(privateKey, XcApp + "1765700000" + "1.1" + "DSA" + "order.paid" + notify["event"]);
             Assert.True(XcPayHelper.CheckNotify(notify, publicKey));
