@@ -107,8 +107,7 @@ namespace FENRODOR.XF.Core.Utility
             }
             catch (Exception ex)
             {
-                // The log text names App payment although this path is the mobile-web payment.
-                LogHelper.Warn("App支付时支付宝接口异常 || " + ex);
+                LogHelper.Warn("H5支付时支付宝接口异常 || " + ex);
             }
             return string.Empty;
         }
@@ -137,9 +136,9 @@ namespace FENRODOR.XF.Core.Utility
                 DefaultAopClient client = new DefaultAopClient("https://openapi.alipay.com/gateway.do", appID, appPrivateKey, "json", "1.0", "RSA2", alipayPublicKey, "UTF-8", false);
                 AlipayTradeRefundResponse response = client.Execute(request);
                 // A refund counts only if the gateway code is success, the order number echoes
-                // ours, the refunded fee equals the requested amount, and a trade number is
-                // present; anything else yields an empty string.
-                if (response.Code == "10000" && response.OutTradeNo == orderNo && Convert.ToDecimal(response.RefundFee) == refundMoney && !string.IsNullOrEmpty(response.TradeNo))
+                // ours, the refunded fee (the trade's refunded total so far) covers the requested
+                // amount, and a trade number is present; anything else yields an empty string.
+                if (response.Code == "10000" && response.OutTradeNo == orderNo && Convert.ToDecimal(response.RefundFee) >= refundMoney && !string.IsNullOrEmpty(response.TradeNo))
                 {
                     return response.TradeNo;
                 }

@@ -281,9 +281,7 @@ namespace FENRODOR.XF.Core.Utility
                     using (MemoryStream s = new MemoryStream())
                     {
                         workbook.Write(s);
-                        // GetBuffer returns the whole internal buffer, which can be longer than
-                        // the written length and end in zero bytes.
-                        return s.GetBuffer();//用此方法可以保证stream关闭后,stream的数据可用
+                        return s.ToArray();//用此方法可以保证stream关闭后,stream的数据可用
                     }
                 }
             }

@@ -56,7 +56,7 @@ namespace FENRODOR.XF.Core.Utility
 
                 url += string.Format("?appKey={0}&requestTime={1}&idcardNo={2}&sign={3}", appKey, requestTime, idCard, sign);
 
-                string result = RequestHelper.GetUrl(url, null, 120000);
+                string result = RequestHelper.GetUrl(url, null, requestTimeout);
 
                 if (!string.IsNullOrEmpty(result))
                 {

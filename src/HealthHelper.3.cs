@@ -29,7 +29,7 @@ namespace FENRODOR.XF.Core.Utility
                 // The sign is the MD5 of appKey, secret and timestamp joined in that order; the
                 // same timestamp must also go in requestTime.
                 string md5 = new MD5Helper().Encrypt(appKey + requestSecret + unixDt);
-                string result = RequestHelper.GetUrl(apiUrl + string.Format("?appKey={0}&requestTime={1}&sjh={2}&sign={3}", appKey, unixDt, phoneNum, md5), null, 120000, "UTF-8", false);
+                string result = RequestHelper.GetUrl(apiUrl + string.Format("?appKey={0}&requestTime={1}&sjh={2}&sign={3}", appKey, unixDt, phoneNum, md5), null, requestTimeout, "UTF-8", false);
                 if (!string.IsNullOrEmpty(result))
                 {
                     dynamic obj = JsonHelper.Deserialize<Object>(result);

@@ -45,9 +45,7 @@ namespace FENRODOR.XF.Core.Utility
                 // A null or empty city list is sent as "0", the same value a caller passes to mean
                 // all cities.
                 var cityStr = cityList != null && cityList.Count > 0 ? string.Join(",", cityList) : "0";
-                // The requestTimeout argument is never used; the request always waits up to 120000
-                // ms.
-                var requestResult = RequestHelper.GetUrl($"{requestApiUrl}?appKey={appKey}&requestTime={requestTime}&type=233&city={cityStr}&phone={phoneNum}&verification={phoneCode}&queryId={Guid.NewGuid().ToString("N")}&sendTime={sendTime}&secert={secert}&sign={sign}", null, 120000, "UTF-8", false);
+                var requestResult = RequestHelper.GetUrl($"{requestApiUrl}?appKey={appKey}&requestTime={requestTime}&type=233&city={cityStr}&phone={phoneNum}&verification={phoneCode}&queryId={Guid.NewGuid().ToString("N")}&sendTime={sendTime}&secert={secert}&sign={sign}", null, requestTimeout, "UTF-8", false);
                 if (!string.IsNullOrEmpty(requestResult))
                 {
                     dynamic jsonObj = JsonHelper.Deserialize<dynamic>(requestResult);

@@ -39,9 +39,7 @@ namespace FENRODOR.XF.Core.Utility
                 string apiSign = new MD5Helper().Encrypt(appKey + requestSecret + requestTime);
                 string sendTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string secert = new MD5Helper().Encrypt(string.Format("YOUR_SECRET_KEY{0}", sendTime));
-                // The timeout is fixed at 120 seconds here, so the requestTimeout parameter has no
-                // effect on this call.
-                string result = RequestHelper.GetUrl(cellRequestUrl + string.Format("?appKey={0}&requestTime={1}&phone={2}&queryId={3}&sendTime={4}&secert={5}&sign={6}", appKey, requestTime, phoneNum, Guid.NewGuid().ToString("N"), sendTime, secert, apiSign), null, 120 * 1000, "UTF-8", false);
+                string result = RequestHelper.GetUrl(cellRequestUrl + string.Format("?appKey={0}&requestTime={1}&phone={2}&queryId={3}&sendTime={4}&secert={5}&sign={6}", appKey, requestTime, phoneNum, Guid.NewGuid().ToString("N"), sendTime, secert, apiSign), null, requestTimeout, "UTF-8", false);
                 if (!string.IsNullOrEmpty(result))
                 {
                     dynamic dypc = JsonHelper.Deserialize<dynamic>(result);//转为DYNAMIC

@@ -5,8 +5,7 @@ namespace FENRODOR.XF.Core.Utility {
 
         /// <summary>
         /// Returns null on any failure. errorCode is set only when the outer reply is missing code
-        /// "00" or has empty "datas". requestTimeout is never read here; the call below always
-        /// passes 120000.
+        /// "00" or has empty "datas".
         /// </summary>
         public static AreaInfoEntity QueryRiskAreaByDSJ(string requestUrl, string appKey, string requestSecret, string areaNo, string areaName, out string errorCode, int requestTimeout = 2000) {
             errorCode = string.Empty;
@@ -19,7 +18,7 @@ namespace FENRODOR.XF.Core.Utility {
                 string sign = new MD5Helper().Encrypt(appKey + requestSecret + requestTime);
                 // Values are put into the URL as they are, without URL encoding.
                 requestUri += string.Format("?appKey={0}&requestTime={1}&xzqhdm={2}&xzqhmc={3}&sign={4}", appKey, requestTime, areaNo, areaName, sign);
-                string resultValue = RequestHelper.GetUrl(requestUri, null, 120000, "UTF-8", false);
+                string resultValue = RequestHelper.GetUrl(requestUri, null, requestTimeout, "UTF-8", false);
                 if (!string.IsNullOrEmpty(resultValue)) {
                     dynamic jsonResult = JsonHelper.Deserialize<dynamic>(resultValue);
                     if (jsonResult != null && JsonHelper.GetString(jsonResult, "code") == "00" && !string.IsNullOrEmpty(JsonHelper.GetString(jsonResult, "datas"))) {

@@ -31,10 +31,8 @@ namespace FENRODOR.XF.Core.Utility
                 // The sign is the MD5 of appKey, secret and timestamp joined with no separator,
                 // and the same times string is sent as requestTime so the gateway can rebuild it.
                 var sign = new MD5Helper().Encrypt(appKey + requestSecret + times);
-                // The 120000 passed here is the timeout actually used; requestTimeout is never
-                // read, so its 2000 default has no effect. The ID number goes into the query
-                // string unencoded.
-                var reason = RequestHelper.GetUrl(url + "?appKey=" + appKey + "&requestTime=" + times + "&idcardNo=" + idCard + "&sign=" + sign, null, 120000, "UTF-8", false);
+                // The ID number goes into the query string unencoded.
+                var reason = RequestHelper.GetUrl(url + "?appKey=" + appKey + "&requestTime=" + times + "&idcardNo=" + idCard + "&sign=" + sign, null, requestTimeout, "UTF-8", false);
                 // An empty response likewise returns null without a log entry.
                 if (!string.IsNullOrEmpty(reason))
                 {

@@ -70,7 +70,7 @@ namespace FENRODOR.XF.Core.Utility
             var sign = new MD5Helper().Encrypt(appKey + requestSecret + requestTime); //签名(MD5(appKey + requestSecret + requestTime),小写)
             var parameter = string.Format("?appKey={0}&requestTime={1}&sfzh={2}&patientname={3}&sign={4}", appKey, requestTime, idCard, realName, sign);
             
-            var json = RequestHelper.GetUrl(url + parameter, null, 1000 * 120, "UTF-8", false);
+            var json = RequestHelper.GetUrl(url + parameter, null, requestTimeout, "UTF-8", false);
             if (!string.IsNullOrEmpty(json))
             {
                 dynamic jsonModel = JsonHelper.Deserialize<dynamic>(json);

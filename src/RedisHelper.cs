@@ -97,9 +97,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns></returns>
         public static string GetQueue(PooledRedisClientManager pooledRedisClientManager, string key, bool isBlocking = false, TimeSpan? timeOut = null)
         {
-            // Dequeue removes an item, yet it goes through a read-only client; this only works if
-            // that client connects to a writable server.
-            using (var client = pooledRedisClientManager.GetReadOnlyClient())
+            using (var client = pooledRedisClientManager.GetClient())
             {
                 if (isBlocking)
                 {
@@ -155,7 +153,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <param name="timeOut">超时时间</param>
         public static string GetStack(PooledRedisClientManager pooledRedisClientManager, string key, bool isBlocking = false, TimeSpan? timeOut = null)
         {
-            using (var client = pooledRedisClientManager.GetReadOnlyClient())
+            using (var client = pooledRedisClientManager.GetClient())
             {
                 if (isBlocking)
                 {

@@ -129,11 +129,12 @@ namespace FENRODOR.XF.Core.Utility
                         if (item.ProcessName.ToLower() == processName.ToLower())
                         {
                             item.Kill();
+                            item.WaitForExit(5000);
                         }
                     }
 
-                    // Kill does not wait for exit, so a process still shutting down at this second
-                    // scan makes the result false. True means no process with the name remains.
+                    // Each killed process is given up to 5 seconds to exit before this second scan.
+                    // True means no process with the name remains.
                     foreach (var item in Process.GetProcesses())
                     {
                         if (item.ProcessName.ToLower() == processName.ToLower())

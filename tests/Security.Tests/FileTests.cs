@@ -66,6 +66,13 @@ namespace Security.Tests
             DataTable read = ExcelHelper.ExcelToDataTable(new MemoryStream(bytes), format);
             Assert.Equal(new[] { "编号", "Name" }, read.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "1", "张三", "2", "Li" }, read.Rows.Cast<DataRow>().SelectMany(r => r.ItemArray).Cast<string>());
+            if (format == ExcelHelper.ExcelEnum.Xls)
+            {
+                // Exactly the workbook: as long as what HSSFWorkbook writes for it, no trailing buffer.
+                var written = new MemoryStream();
+                new HSSFWorkbook(new MemoryStream(bytes)).Write(written);
+                Assert.Equal(written.Length, bytes.Length);
+            }
 
             Directory.CreateDirectory(root);
             string path = Path.Combine(root, "book" + extension.ToUpper());

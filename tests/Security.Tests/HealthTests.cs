@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -78,6 +79,19 @@ namespace Security.Tests
             Assert.Null(HealthHelper.GetHealthInfoForIDCardByWSJ(url, "wsj-app", "11010519491231002X", ""));
             Assert.Equal("", HealthHelper.GetHealthCodeForIDCardByDK(url, "dk-licence-0001", "", "11010519491231002X", "张三"));
             Assert.False(listener.Pending());
+            listener.Stop();
+        }
+
+        [Fact]
+        public void DSJ_GivesUpAfterTheCallersTimeout()
+        {
+            // A gateway that accepts the connection and never answers.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            var watch = Stopwatch.StartNew();
+            Assert.Null(HealthHelper.GetHealthCodeForIDCardByDSJ(url, AppKey, secret, "11010519491231002X", out string errorCode, 1000));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 10000);
             listener.Stop();
         }
 

@@ -75,7 +75,7 @@ namespace Security.Tests
             Task.Delay(300).ContinueWith(_ => RedisHelper.SetQueue(redis, key, "late"));
             Assert.Equal("late", RedisHelper.GetQueue(redis, key, true, TimeSpan.FromSeconds(5)));
             Task.Delay(300).ContinueWith(_ => RedisHelper.SetStack(redis, key, "top"));
-            Assert.Equal("top", RedisHelper.GetStack(redis, key, true, null));
+            Assert.Equal("top", RedisHelper.GetStack(redis, key, true, TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -97,6 +97,7 @@ namespace Security.Tests
         public void DeleteAllCache_EmptiesTheServer()
         {
             RedisHelper.SetCache(redis, prefix + "x", 1);
+            Assert.Equal(1, RedisHelper.GetCache<int>(redis, prefix + "x"));
             RedisHelper.DeleteAllCache(redis);
             Assert.Equal(0, RedisHelper.GetCache<int>(redis, prefix + "x"));
         }

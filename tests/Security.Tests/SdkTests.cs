@@ -66,6 +66,7 @@ namespace Security.Tests
 
             Assert.Equal(tradeNo, AliPayHelper.RefundOrder("app-1", PrivateKey, PublicKey, orderNo, "R1", 5m));
             Assert.Equal(string.Empty, AliPayHelper.RefundOrder("app-1", PrivateKey, PublicKey, orderNo, "R2", 16m));
+            Assert.Equal(tradeNo, AliPayHelper.RefundOrder("app-1", PrivateKey, PublicKey, orderNo, "R3", 15m));
             Assert.Null(AliPayHelper.QueryOrder("app-1", "not a key", PublicKey, orderNo));
         }
 

@@ -81,7 +81,7 @@ namespace Security.Tests
             File.Copy("/bin/sleep", copy, true);
             using (Process sleeper = Process.Start(copy, "30"))
             {
-                Assert.True(SystemHelper.KillProcess(name.ToUpper()) || !Process.GetProcessesByName(name).Any());
+                Assert.True(SystemHelper.KillProcess(name.ToUpper()));
                 Assert.True(sleeper.WaitForExit(5000));
             }
             File.Delete(copy);
