@@ -5,7 +5,9 @@
  * age, gender and the 3D angles are derived from that box; the 1032-byte feature is an 8-byte header
  * and 256 floats, the normalised grey levels of a 16 x 16 grid over the box; compare gives the cosine
  * of two features mapped to [0,1]. Memory it hands out stays valid until ASFUninitEngine.
- * Activation is the vendor's licence server: this stand-in always refuses it.
+ * Activation is the vendor's licence server: this stand-in always refuses it. The device starts
+ * never activated, and ASFInitEngine refuses to create an engine until it is; only the tests' own
+ * call of StandInSetActivated (a test-only export, called by nothing else) puts it in that state.
  */
 #include <math.h>
 #include <stdint.h>
@@ -16,6 +18,7 @@
 #define MERR_INVALID_PARAM 2
 #define MERR_UNSUPPORTED_FORMAT 3
 #define MERR_ASF_ACTIVATION_FAIL 90114
+#define MERR_ASF_NOT_ACTIVATED 90115
 #define FORMAT_BGR24 0x201
 #define MASK_AGE 0x8
 #define MASK_GENDER 0x10
@@ -42,6 +45,15 @@ typedef struct {
     feature_block *features;
 } engine;
 
+/* Whether this device was activated: process-wide, off until a test sets it. */
+static int activated = 0;
+
+/* Test-only: sets the device activated (non-zero) or never activated (0). */
+void StandInSetActivated(int on)
+{
+    activated = on != 0;
+}
+
 int ASFActivation(const char *appId, const char *sdkKey)
 {
     (void)appId;
@@ -56,6 +68,9 @@ int ASFInitEngine(uint32_t detectMode, int orientPriority, int scale, int maxFac
     (void)mask;
     if (pEngine == NULL || maxFaces < 1 || scale < 2 || scale > 32) {
         return MERR_INVALID_PARAM;
+    }
+    if (!activated) {
+        return MERR_ASF_NOT_ACTIVATED;
     }
     engine *e = calloc(1, sizeof(engine));
     e->maxFaces = maxFaces;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using FENRODOR.XF.Core.Utility;
 using Xunit;
 
@@ -13,6 +14,10 @@ namespace Security.Tests
     public class FaceTests
     {
         private const string AppId = "face-app", SdkKey = "face-sdk-key";
+
+        // Test-only export of the engine stand-in: sets the device activated or never activated.
+        [DllImport("libarcsoft_face_engine.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void StandInSetActivated(int on);
 
         // A face-like drawing on a plain background: a head, two eyes and a mouth.
         private static byte[] Face(int eyeY, int mouthWidth, Color skin)
@@ -47,8 +52,9 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void GetFaceFeature_GivesAFeatureAndTheFaceRatio_ForAFaceOnly()
+        public void GetFaceFeature_GivesAFeatureAndTheFaceRatio_ForAFaceOnly_OnAnActivatedDevice()
         {
+            StandInSetActivated(1);
             byte[] feature = FaceHelper.GetFaceFeature(AppId, SdkKey, Face(140, 60, Color.PeachPuff), out decimal ratio);
             Assert.Equal(1032, feature.Length);
             // The head is 150 x 200 of 300 x 400: a quarter of the photo, less the ellipse's corners.
@@ -58,11 +64,16 @@ namespace Security.Tests
             Assert.Null(FaceHelper.GetFaceFeature(AppId, SdkKey, Plain()));
             Assert.Null(FaceHelper.GetFaceFeature("", SdkKey, Face(140, 60, Color.PeachPuff)));
             Assert.Null(FaceHelper.GetFaceFeature(AppId, SdkKey, new byte[] { 1, 2, 3 }));
+
+            // The licence check: never activated, init fails, activation is refused, init fails again.
+            StandInSetActivated(0);
+            Assert.Null(FaceHelper.GetFaceFeature(AppId, SdkKey, Face(140, 60, Color.PeachPuff)));
         }
 
         [Fact]
         public void CompareFaceFeature_RanksTheSameFaceFirst_AndHonoursScoreAndTopNum()
         {
+            StandInSetActivated(1);
             byte[] same = FaceHelper.GetFaceFeature(AppId, SdkKey, Face(140, 60, Color.PeachPuff));
             byte[] other = FaceHelper.GetFaceFeature(AppId, SdkKey, Face(180, 20, Color.Tan));
             Dictionary<string, IntPtr> features = FaceHelper.ChangeFaceFeature(new Dictionary<string, byte[]>
