@@ -1,7 +1,6 @@
 // Stand-in for the health-code gateways (DSJ, DK, WSJ) that HealthHelper calls at the URL its caller
 // passes; people, codes and records come from data.json.
 using System.Collections.Concurrent;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Gateways;
@@ -214,5 +213,5 @@ public static class Health
 
     private static JsonObject Fail(string code, string message) => new() { ["code"] = code, ["msg"] = message };
 
-    private static IResult Reply(JsonNode body) => Results.Content(body.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), "application/json; charset=utf-8");
+    private static IResult Reply(JsonNode body) => Results.Content(body.ToJsonString(Program.Relaxed), "application/json; charset=utf-8");
 }

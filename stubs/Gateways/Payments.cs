@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
@@ -54,12 +53,18 @@ public static class Payments
         MapPrinter(app);
     }
 
+    // The text WeChat Pay, Allinpay and UnionPay sign: k=v of the fields less leftOut, sorted by key,
+    // joined with "&"; empty values only where withEmpty.
+    private static string SignText(IEnumerable<KeyValuePair<string, string>> fields, string leftOut, bool withEmpty)
+    {
+        return string.Join("&", fields.Where(f => f.Key != leftOut && (withEmpty || f.Value != "")).OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + "=" + f.Value));
+    }
+
     // ---- WeChat Pay: XML both ways, MD5 sign over the sorted non-empty fields + "&key=".
 
     private static string WechatSign(SortedDictionary<string, string> fields, string key)
     {
-        string text = string.Join("&", fields.Where(f => f.Key != "sign" && f.Value != "").Select(f => f.Key + "=" + f.Value));
-        return Program.Md5(text + "&key=" + key).ToUpper();
+        return Program.Md5(SignText(fields, "sign", false) + "&key=" + key).ToUpper();
     }
 
     private static IResult WechatReply(SortedDictionary<string, string> fields, string key)
@@ -215,11 +220,6 @@ public static class Payments
     // ---- Allinpay: form in, JSON out; SHA1withRSA over the sorted non-empty fields less sign,
     // the app's with its registered public key, the replies' with the gateway's own key.
 
-    private static string SignText(IEnumerable<KeyValuePair<string, string>> fields, string leftOut, bool withEmpty)
-    {
-        return string.Join("&", fields.Where(f => f.Key != leftOut && (withEmpty || f.Value != "")).OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + "=" + f.Value));
-    }
-
     private static RSA Rsa(string name, bool isPrivate)
     {
         var rsa = RSA.Create();
@@ -369,7 +369,7 @@ public static class Payments
             {
                 response = XcAnswer(merchant, q["service"], JsonNode.Parse(parameters));
             }
-            string text = response.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+            string text = response.ToJsonString(Program.Relaxed);
             return Results.Content("{\"response\":" + text + ",\"sign\":\"" + XcSign(key, text) + "\"}", "application/json; charset=utf-8");
         });
     }

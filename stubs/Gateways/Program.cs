@@ -9,6 +9,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
@@ -20,6 +21,9 @@ public static class Program
 
     public static JsonNode Data;
     public static string State;
+
+    // JSON written with Chinese text as it is, as the real gateways answer.
+    public static readonly JsonSerializerOptions Relaxed = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static void Main(string[] args)
     {
