@@ -93,7 +93,10 @@ namespace FENRODOR.XF.Core.Utility
                 using (RijndaelManaged rijndael = new RijndaelManaged() { Mode = cipherMode, Padding = PaddingMode.PKCS7 })
                 {
                     // AES加密。
-                    return rijndael.CreateEncryptor(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(iv)).TransformFinalBlock(sourceBytes, 0, sourceBytes.Length);
+                    using (ICryptoTransform transform = rijndael.CreateEncryptor(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(iv)))
+                    {
+                        return transform.TransformFinalBlock(sourceBytes, 0, sourceBytes.Length);
+                    }
                 }
             }
             catch
@@ -152,7 +155,10 @@ namespace FENRODOR.XF.Core.Utility
                 using (RijndaelManaged rijndael = new RijndaelManaged() { Mode = cipherMode, Padding = PaddingMode.PKCS7 })
                 {
                     // AES解密。
-                    return rijndael.CreateDecryptor(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(iv)).TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                    using (ICryptoTransform transform = rijndael.CreateDecryptor(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(iv)))
+                    {
+                        return transform.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                    }
                 }
             }
             catch

@@ -169,12 +169,17 @@ namespace FENRODOR.XF.Core.Utility
 
         public static byte[] StreamToBytes(Stream stream, bool isBegin)
         {
-            byte[] result = new byte[stream.Length];
+            byte[] result = new byte[isBegin ? stream.Length : stream.Length - stream.Position];
             if (isBegin)
             {
                 stream.Seek(0, SeekOrigin.Begin);
             }
-            stream.Read(result, 0, result.Length);
+            // A read may hand out fewer bytes than asked, so it is repeated until the array is full.
+            int read = 0, count;
+            while (read < result.Length && (count = stream.Read(result, read, result.Length - read)) > 0)
+            {
+                read += count;
+            }
             return result;
         }
 

@@ -93,7 +93,10 @@ namespace FENRODOR.XF.Core.Utility
                 using (DESCryptoServiceProvider des = new DESCryptoServiceProvider() { Mode = cipherMode, Padding = PaddingMode.PKCS7 })
                 {
                     // DES加密。
-                    return des.CreateEncryptor(Encoding.UTF8.GetBytes(key), cipherMode == CipherMode.ECB ? null : Encoding.UTF8.GetBytes(iv)).TransformFinalBlock(sourceBytes, 0, sourceBytes.Length);
+                    using (ICryptoTransform transform = des.CreateEncryptor(Encoding.UTF8.GetBytes(key), cipherMode == CipherMode.ECB ? null : Encoding.UTF8.GetBytes(iv)))
+                    {
+                        return transform.TransformFinalBlock(sourceBytes, 0, sourceBytes.Length);
+                    }
                 }
             }
             catch
@@ -152,7 +155,10 @@ namespace FENRODOR.XF.Core.Utility
                 using (DESCryptoServiceProvider des = new DESCryptoServiceProvider() { Mode = cipherMode, Padding = PaddingMode.PKCS7 })
                 {
                     // DES解密。
-                    return des.CreateDecryptor(Encoding.UTF8.GetBytes(key), cipherMode == CipherMode.ECB ? null : Encoding.UTF8.GetBytes(iv)).TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                    using (ICryptoTransform transform = des.CreateDecryptor(Encoding.UTF8.GetBytes(key), cipherMode == CipherMode.ECB ? null : Encoding.UTF8.GetBytes(iv)))
+                    {
+                        return transform.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                    }
                 }
             }
             catch

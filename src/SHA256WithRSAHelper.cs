@@ -54,12 +54,14 @@ namespace FENRODOR.XF.Core.Utility
         {
             try
             {
-                RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-                rsa.FromXmlString(changeKey ? RSAPrivateKeyJavaToDotNet(privateKey) : privateKey);
-                // SHA256WithRSA。
-                using (SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider())
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
-                    return Convert.ToBase64String(rsa.SignData(sourceBytes, sha256));
+                    rsa.FromXmlString(changeKey ? RSAPrivateKeyJavaToDotNet(privateKey) : privateKey);
+                    // SHA256WithRSA。
+                    using (SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider())
+                    {
+                        return Convert.ToBase64String(rsa.SignData(sourceBytes, sha256));
+                    }
                 }
             }
             catch

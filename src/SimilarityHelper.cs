@@ -125,7 +125,8 @@ namespace FENRODOR.XF.Core.Utility
             int num1 = LevenshteinDistance(str1, str2);
             double num2 = Math.Max(str1.Length, str2.Length);
 
-            return (num2 - num1) / num2;
+            // Two empty strings are equal: similarity 1.
+            return num2 == 0 ? 1 : (num2 - num1) / num2;
         }
 
         /// <summary>

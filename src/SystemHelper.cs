@@ -128,8 +128,16 @@ namespace FENRODOR.XF.Core.Utility
                     {
                         if (item.ProcessName.ToLower() == processName.ToLower())
                         {
-                            item.Kill();
-                            item.WaitForExit(5000);
+                            // One process that can't be killed doesn't stop the others; the scan
+                            // below still finds it and gives false.
+                            try
+                            {
+                                item.Kill();
+                                item.WaitForExit(5000);
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
 

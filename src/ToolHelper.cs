@@ -53,7 +53,7 @@ namespace FENRODOR.XF.Core.Utility
             {
                 if (dicQueryPar.TryGetValue(mc[i].Value.Replace("@", string.Empty), out strValue))
                 {
-                    strSql = strSql.Replace(mc[i].Value, strValue);
+                    strSql = Regex.Replace(strSql, mc[i].Value + @"(?!\w)", match => strValue);
                     count++;
                 }
             }
@@ -499,7 +499,7 @@ namespace FENRODOR.XF.Core.Utility
                 for (int i = 0; i < arrItems.Length; i++)
                 {
                     arrItem = arrItems[i].Split(mySign2);
-                    if (!string.IsNullOrEmpty(arrItem[0]) && !dicResult.ContainsKey(arrItem[0]))
+                    if (arrItem.Length > 1 && !string.IsNullOrEmpty(arrItem[0]) && !dicResult.ContainsKey(arrItem[0]))
                     {
                         dicResult.Add(arrItem[0], arrItem[1]);
                     }

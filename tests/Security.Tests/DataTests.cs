@@ -51,6 +51,17 @@ namespace Security.Tests
             var stream = new MemoryStream(new byte[] { 5, 6, 7 });
             stream.Position = 3;
             Assert.Equal(new byte[] { 5, 6, 7 }, ByteHelper.StreamToBytes(stream, true));
+            // Without rewinding, only what is left; a stream that hands out two bytes a read is read to its end.
+            stream.Position = 1;
+            Assert.Equal(new byte[] { 6, 7 }, ByteHelper.StreamToBytes(stream, false));
+            Assert.Equal(new byte[] { 5, 6, 7 }, ByteHelper.StreamToBytes(new TwoBytesAtATime(new byte[] { 5, 6, 7 }), true));
+        }
+
+        private class TwoBytesAtATime : MemoryStream
+        {
+            public TwoBytesAtATime(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 2));
         }
 
         [Fact]
@@ -107,6 +118,9 @@ namespace Security.Tests
         {
             string report = ToolHelper.GetReportSQL("SELECT * FROM t WHERE a=@a AND b=@b", new Dictionary<string, string> { { "a", "'1'" } }, out int missing);
             Assert.Equal("SELECT * FROM t WHERE a='1' AND b=@b", report);
+            Assert.Equal(1, missing);
+            // A name that begins another one replaces only itself.
+            Assert.Equal("SELECT * FROM t WHERE id=7 AND idx=@idx", ToolHelper.GetReportSQL("SELECT * FROM t WHERE id=@id AND idx=@idx", new Dictionary<string, string> { { "id", "7" } }, out missing));
             Assert.Equal(1, missing);
 
             var extra = new NameValueCollection { { "c", "3" }, { "d", "4" } };
