@@ -106,11 +106,11 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns>FaceInfo</returns>
         public static ARCSDK.FaceInfo DetectFaceInfo(IntPtr pEngine, Byte[] byteImage)
         {
+            ARCSDK.ImageInfo imageInfo = new ARCSDK.ImageInfo();
             try
             {
                 if (byteImage != null && byteImage.Length != 0)
                 {
-                    ARCSDK.ImageInfo imageInfo = new ARCSDK.ImageInfo();
                     //读取图片信息
                     using (Bitmap bmp = ImageHelper.BytesToBitmap(byteImage))
                     {
@@ -122,8 +122,8 @@ namespace FENRODOR.XF.Core.Utility
                             imageInfo.width = img.Width;
                             imageInfo.height = img.Height;
                             // Unmanaged copy of the BGR pixels shared by every engine call below;
-                            // it must stay allocated until the last call and is freed on both the
-                            // single-face and the other path.
+                            // it must stay allocated until the last call and is freed on the
+                            // single-face path, the other path and in the catch.
                             imageInfo.imgData = Marshal.AllocHGlobal(img.Bytes.Length);
                             Marshal.Copy(img.Bytes, 0, imageInfo.imgData, img.Bytes.Length);
                         }
@@ -152,12 +152,15 @@ namespace FENRODOR.XF.Core.Utility
                         faceInfo.Age = ageInfo.num == 1 ? (int)Marshal.PtrToStructure((ageInfo.ageArray + (0 * Marshal.SizeOf(typeof(int)))), typeof(int)) : 0;
                         //5.3D角度检测
                         ARCSDK.ASF_Face3DAngle face3DAngleInfo = Face3DAngleDetection(pEngine, imageInfo, multiFaceInfo);
-                        // The 3D values are read without checking a count, so they rely on the
-                        // angle call having filled these pointers.
-                        faceInfo.Face3DStatus = (int)Marshal.PtrToStructure(face3DAngleInfo.status + (0 * Marshal.SizeOf(typeof(int))), typeof(int));
-                        faceInfo.Face3DRoll = (float)Marshal.PtrToStructure(face3DAngleInfo.roll + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
-                        faceInfo.Face3DYaw = (float)Marshal.PtrToStructure(face3DAngleInfo.yaw + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
-                        faceInfo.Face3DPitch = (float)Marshal.PtrToStructure(face3DAngleInfo.pitch + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
+                        // Like gender and age, the 3D values are read only when the engine reports
+                        // exactly one result; otherwise the defaults are kept.
+                        if (face3DAngleInfo.num == 1)
+                        {
+                            faceInfo.Face3DStatus = (int)Marshal.PtrToStructure(face3DAngleInfo.status + (0 * Marshal.SizeOf(typeof(int))), typeof(int));
+                            faceInfo.Face3DRoll = (float)Marshal.PtrToStructure(face3DAngleInfo.roll + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
+                            faceInfo.Face3DYaw = (float)Marshal.PtrToStructure(face3DAngleInfo.yaw + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
+                            faceInfo.Face3DPitch = (float)Marshal.PtrToStructure(face3DAngleInfo.pitch + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
+                        }
                         //6.人脸特征检测
                         Byte[] featureByte = null;
                         // On success this is a block allocated in ExtractFeature that this method
@@ -176,7 +179,13 @@ namespace FENRODOR.XF.Core.Utility
                     Marshal.FreeHGlobal(imageInfo.imgData);
                 }
             }
-            catch { }
+            catch
+            {
+                if (imageInfo.imgData != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(imageInfo.imgData);
+                }
+            }
             // Null is returned for empty input, no single face, or any exception.
             return null;
         }

@@ -65,7 +65,7 @@ namespace FENRODOR.XF.Core.Utility
         public static DataTable ExcelToDataTable(Stream stream, ExcelEnum excelEnum)
         {
             // Unlike the path overload, this one has no catch of its own, but both readers swallow
-            // their errors and return whatever table they had built.
+            // their errors and return an empty table.
             switch (excelEnum)
             {
                 case ExcelEnum.Xls:
@@ -122,7 +122,7 @@ namespace FENRODOR.XF.Core.Utility
                     for (int i = firstRow.FirstCellNum; i < cellCount; i++)
                     {
                         // A missing or non-string header cell throws here, and the catch returns
-                        // the columns gathered so far with no rows.
+                        // an empty table.
                         using (DataColumn column = new DataColumn(firstRow.GetCell(i).StringCellValue))
                         {
                             dt.Columns.Add(column);
@@ -139,9 +139,9 @@ namespace FENRODOR.XF.Core.Utility
                             continue;
                         }
                         DataRow dataRow = dt.NewRow();
-                        // Cells are written by their sheet index, so a row wider than the header
-                        // row would index past the columns and abort the read.
-                        for (int k = row.FirstCellNum; k < cellCount; k++)
+                        // Cells are read under the header's span and written by their offset from
+                        // the header's first column.
+                        for (int k = firstRow.FirstCellNum; k < cellCount; k++)
                         {
                             if (row.GetCell(k) != null)
                             {
@@ -149,7 +149,7 @@ namespace FENRODOR.XF.Core.Utility
                                 {
                                     flag = true;
                                 }
-                                dataRow[k] = row.GetCell(k).ToString();
+                                dataRow[k - firstRow.FirstCellNum] = row.GetCell(k).ToString();
                             }
                         }
                         // Rows whose cells are all absent or blank are dropped, so the table can
@@ -161,7 +161,11 @@ namespace FENRODOR.XF.Core.Utility
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // A read that fails partway gives the same empty table as an unreadable file.
+                dt = new DataTable();
+            }
             return dt;
         }
 
@@ -194,7 +198,8 @@ namespace FENRODOR.XF.Core.Utility
                 if (stream != null)
                 {
                     // EPPlus worksheets are indexed from 1 here, so this is the first sheet.
-                    using (ExcelWorksheet worksheet = new ExcelPackage(stream).Workbook.Worksheets[1])
+                    using (ExcelPackage package = new ExcelPackage(stream))
+                    using (ExcelWorksheet worksheet = package.Workbook.Worksheets[1])
                     {
                         // Header row 1 spans every used column; Dimension is null on an empty
                         // sheet, which throws into the catch.
@@ -226,7 +231,11 @@ namespace FENRODOR.XF.Core.Utility
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // A read that fails partway gives the same empty table as an unreadable file.
+                dt = new DataTable();
+            }
             return dt;
         }
 

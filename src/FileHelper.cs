@@ -89,9 +89,9 @@ namespace FENRODOR.XF.Core.Utility
             {
                 if (byteArr != null && byteArr.Length > 0)
                 {
-                    if (!Directory.Exists(filePath.Replace(Path.GetFileName(filePath), string.Empty)))
+                    if (!Directory.Exists(Path.GetDirectoryName(filePath)))
                     {
-                        Directory.CreateDirectory(filePath.Replace(Path.GetFileName(filePath), string.Empty));
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                     }
                     using (var fs = new FileStream(filePath, FileMode.Create))
                     {
@@ -128,9 +128,9 @@ namespace FENRODOR.XF.Core.Utility
                 {
                     return false;
                 }
-                if (!Directory.Exists(newFilePath.Replace(Path.GetFileName(newFilePath), string.Empty)))
+                if (!Directory.Exists(Path.GetDirectoryName(newFilePath)))
                 {
-                    Directory.CreateDirectory(newFilePath.Replace(Path.GetFileName(newFilePath), string.Empty));
+                    Directory.CreateDirectory(Path.GetDirectoryName(newFilePath));
                 }
                 File.Move(oldFilePath, newFilePath);
                 return !File.Exists(oldFilePath) && File.Exists(newFilePath);
@@ -188,7 +188,7 @@ namespace FENRODOR.XF.Core.Utility
                     var response = wc.DownloadData(url);
                     if (response != null && System.Text.Encoding.ASCII.GetString(response).ToUpper() != "ERROR")
                     {
-                        return JsonHelper.Deserialize<string[]>(System.Text.Encoding.ASCII.GetString(response));
+                        return JsonHelper.Deserialize<string[]>(System.Text.Encoding.UTF8.GetString(response));
                     }
                 }
             }
@@ -208,7 +208,7 @@ namespace FENRODOR.XF.Core.Utility
                     var response = wc.DownloadData(url);
                     if (response != null && System.Text.Encoding.ASCII.GetString(response).ToUpper() != "ERROR")
                     {
-                        return JsonHelper.Deserialize<string[]>(System.Text.Encoding.ASCII.GetString(response));
+                        return JsonHelper.Deserialize<string[]>(System.Text.Encoding.UTF8.GetString(response));
                     }
                 }
             }
@@ -414,7 +414,8 @@ namespace FENRODOR.XF.Core.Utility
                     ZipEntry zipEntry = null;
                     while ((zipEntry = zipInputStream.GetNextEntry()) != null)
                     {
-                        if (zipEntry.Size > 0 && extensionName.Trim().ToLower().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(Path.GetExtension(zipEntry.Name).ToLower()))
+                        // Size is -1 where the archive was written as a stream; empty files are left out below.
+                        if (zipEntry.Size != 0 && extensionName.Trim().ToLower().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(Path.GetExtension(zipEntry.Name).ToLower()))
                         {
                             using (var ms = new MemoryStream())
                             {

@@ -48,9 +48,9 @@ public static class FileServer
         switch (plain[1])
         {
             case "DIRECTORY" when Directory.Exists(path):
-                return Results.Text(JsonSerializer.Serialize(Directory.GetDirectories(path).Select(Path.GetFileName)));
+                return Results.Text(JsonSerializer.Serialize(Directory.GetDirectories(path).Select(Path.GetFileName), Program.Relaxed));
             case "QUERY" when Directory.Exists(path):
-                return Results.Text(JsonSerializer.Serialize(Directory.GetFiles(path).Select(Path.GetFileName)));
+                return Results.Text(JsonSerializer.Serialize(Directory.GetFiles(path).Select(Path.GetFileName), Program.Relaxed));
             case "QUERY" when File.Exists(path):
                 return Results.Bytes(await File.ReadAllBytesAsync(path));
             case "ADD" when HttpMethods.IsPost(request.Method):

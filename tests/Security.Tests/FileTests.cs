@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using FENRODOR.XF.Core.Utility;
+using ICSharpCode.SharpZipLib.Zip;
 using NPOI.HSSF.UserModel;
 using OfficeOpenXml;
 using Xunit;
@@ -72,6 +73,21 @@ namespace Security.Tests
                 var written = new MemoryStream();
                 new HSSFWorkbook(new MemoryStream(bytes)).Write(written);
                 Assert.Equal(written.Length, bytes.Length);
+
+                // A header row that begins in column B: each value lands under its own header.
+                var book = new HSSFWorkbook();
+                var sheet = book.CreateSheet();
+                for (int r = 0; r < 2; r++)
+                {
+                    var row = sheet.CreateRow(r);
+                    row.CreateCell(1).SetCellValue(r == 0 ? "编号" : "1");
+                    row.CreateCell(2).SetCellValue(r == 0 ? "Name" : "张三");
+                }
+                var shifted = new MemoryStream();
+                book.Write(shifted);
+                read = ExcelHelper.ExcelToDataTable(new MemoryStream(shifted.ToArray()), format);
+                Assert.Equal(new[] { "编号", "Name" }, read.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(new[] { "1", "张三" }, read.Rows.Cast<DataRow>().SelectMany(r => r.ItemArray).Cast<string>());
             }
 
             Directory.CreateDirectory(root);
@@ -159,10 +175,26 @@ namespace Security.Tests
             Assert.Equal("note.txt", (string)file.FileName);
             Assert.Equal("note", Encoding.UTF8.GetString((byte[])file.FileBytes));
 
+            // An archive written to a stream that can't seek: its local headers carry no sizes.
+            var streamed = new ForwardOnly();
+            using (var writer = new ZipOutputStream(streamed))
+            {
+                writer.PutNextEntry(new ZipEntry("late.txt"));
+                writer.Write(Encoding.UTF8.GetBytes("late"), 0, 4);
+            }
+            Assert.True(FileHelper.ExtractZip(streamed.ToArray(), ".txt", out files));
+            file = Assert.Single(files);
+            Assert.Equal("late", Encoding.UTF8.GetString((byte[])file.FileBytes));
+
             Assert.Null(FileHelper.CreateZip(new List<object>()));
             Assert.False(FileHelper.ExtractZip(new byte[0], ".txt", out files));
             Assert.False(FileHelper.ExtractZip(new MemoryStream(new byte[] { 1, 2, 3, 4 }), ".txt", out files));
             Assert.Null(files);
+        }
+
+        private class ForwardOnly : MemoryStream
+        {
+            public override bool CanSeek => false;
         }
     }
 }

@@ -29,6 +29,10 @@ namespace Security.Tests
             Assert.Equal(new[] { "2026" }, FileHelper.QueryDirectoryFromFileServer(Url, Iv, Key, Md5Key, "shop", folder));
             Assert.Equal(new[] { "b.jpg" }, FileHelper.QueryFileNameArrFromFileServer(Url, Iv, Key, Md5Key, "shop", folder));
             Assert.Equal(content, FileHelper.QueryFileFromFileServer(Url, Iv, Key, Md5Key, "shop", folder + "/2026/a.txt"));
+            // Chinese names come back as they are.
+            Assert.True(FileHelper.AddFileFromFileServer(Url, Iv, Key, Md5Key, "shop", folder + "/收据/发票.txt", content));
+            Assert.Contains("收据", FileHelper.QueryDirectoryFromFileServer(Url, Iv, Key, Md5Key, "shop", folder));
+            Assert.Equal(new[] { "发票.txt" }, FileHelper.QueryFileNameArrFromFileServer(Url, Iv, Key, Md5Key, "shop", folder + "/收据"));
 
             Assert.True(FileHelper.DeleteFileFromFileServer(Url, Iv, Key, Md5Key, "shop", folder + "/2026/a.txt"));
             Assert.False(FileHelper.DeleteFileFromFileServer(Url, Iv, Key, Md5Key, "shop", folder + "/2026/a.txt"));
