@@ -42,7 +42,7 @@ namespace FENRODOR.XF.Core.Utility
                 // Only the scanned value is sent to the gateway, so the known link prefix and the
                 // "#/result" suffix are removed. Content without them passes through unchanged.
                 string qrCodeNew = qrCode.Replace("https://h5.dingtalk.com/healthAct/index.html?qrCode=", string.Empty).Replace("#/result", string.Empty);
-                string result = RequestHelper.GetUrl(url + string.Format("?appKey={0}&requestTime={1}&qrCode={2}&sign={3}", appKey, timestamp, qrCodeNew, sign), null, requestTimeout);
+                string result = RequestHelper.GetUrl(url + string.Format("?appKey={0}&requestTime={1}&qrCode={2}&sign={3}", appKey, timestamp, System.Web.HttpUtility.UrlEncode(qrCodeNew), sign), null, requestTimeout);
                 if (!string.IsNullOrEmpty(result))
                 {
                     var dynamicResult = JsonHelper.Deserialize<dynamic>(result);

@@ -31,7 +31,7 @@ namespace FENRODOR.XF.Core.Utility
                 idCard = idCard.ToUpper();
                 // A temperature of zero or below is replaced: Next(6, 8) yields 6 or 7, so 36.6 or
                 // 36.7 is sent.
-                userTemperature = userTemperature > 0 ? userTemperature : Convert.ToDecimal("36." + new Random().Next(6, 8).ToString());
+                userTemperature = userTemperature > 0 ? userTemperature : Convert.ToDecimal("36." + new Random().Next(6, 8).ToString(), System.Globalization.CultureInfo.InvariantCulture);
 
                 string urlString = string.Format("{0}/v1/thrid/jkm", requestUrl);
                 string postString = string.Format("identityType=IDENTITY_CARD&identityValue={0}&name={1}&temperature={2}&mac={3}", idCard, realName, userTemperature, devMac);

@@ -73,9 +73,9 @@ namespace FENRODOR.XF.Core.Utility
                     { "time", time }
                 };
 
-                // Only partner, machine_code and time are signed; content is sent unencoded, so
-                // characters such as & or = in order data split the post body.
-                string postUrlQuery = string.Format("partner={0}&machine_code={1}&content={2}&sign={3}&time={4}", partnerNo, printerCode, sb.ToString(), CreateSign(sortedDictionary, apiKey, printerKey), time);
+                // Only partner, machine_code and time are signed; content is URL-encoded, so
+                // characters such as & or = in order data stay in it.
+                string postUrlQuery = string.Format("partner={0}&machine_code={1}&content={2}&sign={3}&time={4}", partnerNo, printerCode, System.Web.HttpUtility.UrlEncode(sb.ToString()), CreateSign(sortedDictionary, apiKey, printerKey), time);
                 // The printer service reports success with state "1"; any other value or
                 // unparsable body is a failure.
                 return JsonHelper.GetString(JsonHelper.Deserialize<dynamic>(RequestHelper.PostUrl("http://open.10ss.net:8888/", postUrlQuery, RequestHelper.PostEnum.Key_Value)), "state") == "1";

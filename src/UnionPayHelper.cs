@@ -384,7 +384,7 @@ namespace FENRODOR.XF.Core.Utility
                 // signed string and the sent fields stay in step.
                 if (kv.Value != null && !string.IsNullOrEmpty(kv.Value.ToString()))
                 {
-                    result += kv.Key + "=" + kv.Value + "&";
+                    result += kv.Key + "=" + System.Web.HttpUtility.UrlEncode(kv.Value.ToString()) + "&";
                 }
             }
             // Trimming removes the trailing '&'; an entity with no non-empty fields gives an empty
@@ -425,10 +425,9 @@ namespace FENRODOR.XF.Core.Utility
             // be covered and the gateway would reject the request.
             using (System.Security.Cryptography.SHA1 signType = System.Security.Cryptography.SHA1.Create())
             {
-                // The Base64 signature is URL-encoded here because ToKeyValue joins raw values
-                // with '&' and '=' and does no encoding of its own; '+', '/' and '=' in the
-                // signature would otherwise be misread.
-                return System.Web.HttpUtility.UrlEncode(RSAHelper.Sign(appPrivateKey, this.ToUrl(), signType));
+                // The Base64 signature is kept as it is; ToKeyValue URL-encodes it with every other
+                // value when the fields are posted.
+                return RSAHelper.Sign(appPrivateKey, this.ToUrl(), signType);
             }
         }
 

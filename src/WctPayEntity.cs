@@ -117,11 +117,11 @@ namespace FENRODOR.XF.Core.Utility
 			try
 			{
 				doc.LoadXml(xml);
-				XmlNode xmlNode = doc.FirstChild;
+				XmlNode xmlNode = doc.DocumentElement;
 				XmlNodeList nodes = xmlNode.ChildNodes;
 				foreach (XmlNode xn in nodes)
 				{
-					// Every child of the first node is stored as text, overwriting any value set
+					// Every child of the root element is stored as text, overwriting any value set
 					// earlier. For a duplicate element the last one wins.
 					sortedDictionary[xn.Name] = xn.InnerText;
 				}

@@ -221,7 +221,8 @@ namespace FENRODOR.XF.Core.Utility
 		/// <param name="refundNo">退款订单号</param>
 		/// <param name="refundMoney">退款金额</param>
 		/// <param name="errorMessage">错误信息</param>
-		public static string RefundOrder(string appID, string mchID, string apiKey, byte[] certificateBytes, string orderNo, string refundNo, decimal refundMoney, out string errorMessage)
+		/// <param name="orderMoney">订单总金额（部分退款时必填，不填时视为全额退款）</param>
+		public static string RefundOrder(string appID, string mchID, string apiKey, byte[] certificateBytes, string orderNo, string refundNo, decimal refundMoney, out string errorMessage, decimal orderMoney = 0)
 		{
 			// errorMessage stays empty on exceptions and on replies that carry no err_code_des.
 			errorMessage = string.Empty;
@@ -237,9 +238,9 @@ namespace FENRODOR.XF.Core.Utility
 				bizEntity.SetValue("mch_id", mchID);
 				bizEntity.SetValue("out_trade_no", orderNo);
 				bizEntity.SetValue("out_refund_no", refundNo);
-				// Both total_fee and refund_fee are sent as refundMoney in cents, e.g. 5.00
-				// becomes 500.
-				bizEntity.SetValue("total_fee", Convert.ToInt32(refundMoney * 100));
+				// total_fee is the order's total and refund_fee the refund, in cents, e.g. 5.00
+				// becomes 500; without an order total the refund is taken as the whole order.
+				bizEntity.SetValue("total_fee", Convert.ToInt32((orderMoney > 0 ? orderMoney : refundMoney) * 100));
 				bizEntity.SetValue("refund_fee", Convert.ToInt32(refundMoney * 100));
 				bizEntity.SetValue("nonce_str", Guid.NewGuid().ToString("N"));
 				bizEntity.SetValue("sign", bizEntity.CreateSign(apiKey));

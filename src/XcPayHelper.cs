@@ -134,7 +134,7 @@ namespace FENRODOR.XF.Core.Utility
                     if (JsonHelper.GetString(response, "status") == "OK")
                     {
                         response = JsonHelper.GetDynamic(response, "result");
-                        if (JsonHelper.GetString(response, "mch_order_no") == refundNo)
+                        if (JsonHelper.GetString(response, "mch_order_no") == orderNo)
                         {
                             trxID = JsonHelper.GetString(response, "order_no");
                             if (JsonHelper.GetInt(response, "refund_status") == 1006)
@@ -286,7 +286,7 @@ namespace FENRODOR.XF.Core.Utility
                 "&sign_type=" + XCHTXDefaultSignType +
                 "&sign=" + new MD5Helper(apiKey).Encrypt(appID + timestamp + XCHTXVersion + XCHTXDefaultSignType + serviceName + jsonParams).ToUpper() +
                 "&service=" + serviceName +
-                "&params=" + jsonParams;
+                "&params=" + System.Web.HttpUtility.UrlEncode(jsonParams);
         }
 
         private static dynamic CreateResponse(string apiKey, string strResponse)

@@ -184,6 +184,10 @@ public static class Payments
                 {
                     return Fail(reply, "TRADE_STATE_ERROR", "订单未支付");
                 }
+                if (fields.GetValueOrDefault("total_fee") != order.Amount.ToString())
+                {
+                    return Fail(reply, "PARAM_ERROR", "订单金额与原订单不一致");
+                }
                 if (!order.Refunds.TryGetValue(refundNo, out refund))
                 {
                     if (fee <= 0 || order.Refunded + fee > order.Amount)
@@ -351,9 +355,7 @@ public static class Payments
         app.MapGet("/service/soa", (HttpRequest request) =>
         {
             var q = request.Query;
-            string raw = request.QueryString.Value ?? "";
-            int at = raw.IndexOf("&params=", StringComparison.Ordinal);
-            string parameters = at < 0 ? "" : Uri.UnescapeDataString(raw[(at + 8)..]);
+            string parameters = q["params"];
             var merchant = Program.Data["xcpay"].AsArray().FirstOrDefault(m => (string)m["appId"] == q["app_id"]);
             string key = (string)merchant?["apiKey"] ?? "";
             JsonObject response;
@@ -419,7 +421,7 @@ public static class Payments
                     }
                     order.Refunded += fee;
                 }
-                return new JsonObject { ["status"] = "OK", ["result"] = new JsonObject { ["mch_order_no"] = (string)p["mch_refund_no"], ["order_no"] = NewNo("XR"), ["refund_fee"] = fee, ["refund_status"] = 1006 } };
+                return new JsonObject { ["status"] = "OK", ["result"] = new JsonObject { ["mch_order_no"] = (string)p["mch_order_no"], ["mch_refund_no"] = (string)p["mch_refund_no"], ["order_no"] = NewNo("XR"), ["refund_fee"] = fee, ["refund_status"] = 1006 } };
             }
             case "order.status.get":
             {
@@ -499,14 +501,9 @@ public static class Payments
     {
         app.MapPost("/", async (HttpRequest request) =>
         {
-            string body = await new StreamReader(request.Body, Encoding.UTF8).ReadToEndAsync();
-            int from = body.IndexOf("&content=", StringComparison.Ordinal), to = body.LastIndexOf("&sign=", StringComparison.Ordinal);
-            if (from < 0 || to < from)
-            {
-                return Results.Json(new { state = "4" });
-            }
-            string content = body[(from + 9)..to];
-            var fields = (body[..from] + body[to..]).Split('&').Select(p => p.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+            var form = await request.ReadFormAsync();
+            var fields = form.ToDictionary(f => f.Key, f => (string)f.Value);
+            string content = fields.GetValueOrDefault("content", "");
             var printer = Program.Data["printer"];
             var partner = printer["partners"].AsArray().FirstOrDefault(p => (string)p["partner"] == fields.GetValueOrDefault("partner"));
             var machine = printer["machines"].AsArray().FirstOrDefault(m => (string)m["code"] == fields.GetValueOrDefault("machine_code") && (string)m["partner"] == fields.GetValueOrDefault("partner"));

@@ -82,9 +82,9 @@ namespace Security.Tests
             Assert.True(DateTime.Now - (DateTime)paid.TradeTime < TimeSpan.FromMinutes(1));
 
             Assert.Equal("", WctPayHelper.RefundOrder(WxApp, WxMch, WxKey, null, orderNo, "R" + orderNo, 5m, out error));
-            string refundId = WctPayHelper.RefundOrder(WxApp, WxMch, WxKey, certificate, orderNo, "R" + orderNo, 5m, out error);
+            string refundId = WctPayHelper.RefundOrder(WxApp, WxMch, WxKey, certificate, orderNo, "R" + orderNo, 5m, out error, 12.34m);
             Assert.StartsWith("50000", refundId);
-            Assert.Equal("", WctPayHelper.RefundOrder(WxApp, WxMch, WxKey, certificate, orderNo, "R2" + orderNo, 8m, out error));
+            Assert.Equal("", WctPayHelper.RefundOrder(WxApp, WxMch, WxKey, certificate, orderNo, "R2" + orderNo, 8m, out error, 12.34m));
             Assert.Equal("退款金额超过订单可退金额", error);
         }
 
@@ -98,6 +98,7 @@ namespace Security.Tests
             Assert.True(UnionPayHelper.UnifiedOrder(AllinApp, AllinCus, AllinKey, AllinGatewayKey, UnionPayHelper.UnionEnum.W01, NewOrderNo(), "会员充值", 12.34m, "https://shop.example/notify", "remark", out string trxId, out string payInfo, out string error, false));
             Assert.Equal("", error);
             Assert.Contains("paytype=W01&trxid=" + trxId, payInfo);
+            Assert.True(UnionPayHelper.UnifiedOrder(AllinApp, AllinCus, AllinKey, AllinGatewayKey, UnionPayHelper.UnionEnum.W01, NewOrderNo(), "会员充值+赠送", 1m, "https://shop.example/notify?a=1&b=2", "user=1&from=app", out trxId, out payInfo, out error));
 
             Assert.True(UnionPayHelper.UnifiedScan(AllinApp, AllinCus, AllinKey, AllinGatewayKey, "134567890123456789", NewOrderNo(), "会员充值", 1m, "", out trxId, out error));
             Assert.Equal("2000", error);
@@ -145,6 +146,7 @@ namespace Security.Tests
             Assert.Equal("https://cloud.xc-fintech.com/qr/" + trxId, payInfo);
             Assert.True(XcPayHelper.UnifiedOrder(XcApp, "S0001", XcKey, "134567890123456789", NewOrderNo(), "会员充值", 1m, "https://shop.example/notify", "", out string scanId, out payInfo, out error));
             Assert.Equal("", payInfo);
+            Assert.True(XcPayHelper.UnifiedOrder(XcApp, "S0001", XcKey, "", NewOrderNo(), "会员充值 + 赠送&返现#1", 1m, "https://shop.example/notify", "a=1&b=2", out scanId, out payInfo, out error));
 
             dynamic unpaid = XcPayHelper.QueryOrder(XcApp, XcKey, orderNo);
             Assert.Equal((1, 10, 12.34m), ((int)unpaid.Status, (int)unpaid.OrderStatus, (decimal)unpaid.OrderMoney));
@@ -214,6 +216,12 @@ namespace Security.Tests
             Assert.True(PrintHelper.PrintOrder("1001", "printer-api-key", "4004500001", "machine-key-1", order));
             string printed = Directory.GetFiles(Path.Combine(Generated, "printer", "4004500001")).Select(File.ReadAllText).Single(t => t.Contains(order.OrderNo));
             Assert.Contains("@@2[米饭]  x[2]  ￥[15.00]", printed);
+            // Text with & = + in it is printed as it is.
+            order.OrderNo = NewOrderNo();
+            order.OrderRemark = "少辣&多葱+香菜=1份";
+            Assert.True(PrintHelper.PrintOrder("1001", "printer-api-key", "4004500001", "machine-key-1", order));
+            printed = Directory.GetFiles(Path.Combine(Generated, "printer", "4004500001")).Select(File.ReadAllText).Single(t => t.Contains(order.OrderNo));
+            Assert.Contains("[少辣&多葱+香菜=1份]", printed);
 
             Assert.False(PrintHelper.PrintOrder("1001", "printer-api-key", "4004500001", "wrong-key", order));
             Assert.False(PrintHelper.PrintOrder("1001", "printer-api-key", "4004599999", "machine-key-1", order));
