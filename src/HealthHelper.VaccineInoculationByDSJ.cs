@@ -1,24 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.OleDb;
 using System.Linq;
-using System.Text;
-using Newtonsoft.Json;
-using System.Data;
-using System.Dynamic;
-using ICSharpCode.SharpZipLib.Zip;
-using HtmlAgilityPack;
-using NPOI.HSSF.UserModel;
-using NPOI.HSSF.Util;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
-using System.Net.Sockets;
-using System.Xml.Serialization;
-using NPOI.HPSF;
-using NPOI.POIFS.FileSystem;
-using Emgu.CV.Structure;
-using Emgu.CV;
-using System.Drawing.Imaging;
 
 namespace FENRODOR.XF.Core.Utility
 {

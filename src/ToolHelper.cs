@@ -1,34 +1,10 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
-using System.Xml.Serialization;
 using System.Data;
-using System.Data.OleDb;
-using System.Data.SqlClient;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-
-using ICSharpCode.SharpZipLib.Zip;
-
-using NLog;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
-
-using System.Web;
-using System.Web.Security;
-using System.Web.UI;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Mail;
-using System.Linq;
-using System.Management;
 using System.Collections.Specialized;
 
 namespace FENRODOR.XF.Core.Utility
