@@ -91,7 +91,7 @@ namespace FENRODOR.XF.Core.Utility
             try
             {
                 // Any failure or exception reports false; the handle is not cleared here.
-                return ARCSDK.ASFUninitEngine(pEngine) == ResultOk ? true : false;
+                return ARCSDK.ASFUninitEngine(pEngine) == ResultOk;
             }
             catch
             {
@@ -136,30 +136,29 @@ namespace FENRODOR.XF.Core.Utility
                         // Defaults stay in place when an estimate fails: -1 for gender and 3D
                         // status, 0 for age and angles.
                         ARCSDK.FaceInfo faceInfo = new ARCSDK.FaceInfo { Gender = -1, Age = 0, Face3DStatus = -1, Face3DRoll = 0F, Face3DYaw = 0F, Face3DPitch = 0F };
-                        // Offset 0 reads the first and only face, since faceNum was checked to be
-                        // 1.
-                        faceInfo.Rect = (ARCSDK.MRECT)Marshal.PtrToStructure((multiFaceInfo.faceRects + (0 * Marshal.SizeOf(typeof(ARCSDK.MRECT)))), typeof(ARCSDK.MRECT));
-                        faceInfo.Orient = (int)Marshal.PtrToStructure((multiFaceInfo.faceOrients + (0 * Marshal.SizeOf(typeof(int)))), typeof(int));
+                        // The first and only face is read, since faceNum was checked to be 1.
+                        faceInfo.Rect = (ARCSDK.MRECT)Marshal.PtrToStructure(multiFaceInfo.faceRects, typeof(ARCSDK.MRECT));
+                        faceInfo.Orient = (int)Marshal.PtrToStructure(multiFaceInfo.faceOrients, typeof(int));
                         faceInfo.FeatureIntPtr = IntPtr.Zero;
                         faceInfo.FeatureBytes = null;
                         //3.性别检测
                         ARCSDK.ASF_GenderInfo genderInfo = GenderEstimation(pEngine, imageInfo, multiFaceInfo);
                         // Gender and age are read only when the engine reports exactly one result,
                         // otherwise the default is kept.
-                        faceInfo.Gender = genderInfo.num == 1 ? (int)Marshal.PtrToStructure((genderInfo.genderArray + (0 * Marshal.SizeOf(typeof(int)))), typeof(int)) : -1;
+                        faceInfo.Gender = genderInfo.num == 1 ? (int)Marshal.PtrToStructure(genderInfo.genderArray, typeof(int)) : -1;
                         //4.年龄检测
                         ARCSDK.ASF_AgeInfo ageInfo = AgeEstimation(pEngine, imageInfo, multiFaceInfo);
-                        faceInfo.Age = ageInfo.num == 1 ? (int)Marshal.PtrToStructure((ageInfo.ageArray + (0 * Marshal.SizeOf(typeof(int)))), typeof(int)) : 0;
+                        faceInfo.Age = ageInfo.num == 1 ? (int)Marshal.PtrToStructure(ageInfo.ageArray, typeof(int)) : 0;
                         //5.3D角度检测
                         ARCSDK.ASF_Face3DAngle face3DAngleInfo = Face3DAngleDetection(pEngine, imageInfo, multiFaceInfo);
                         // Like gender and age, the 3D values are read only when the engine reports
                         // exactly one result; otherwise the defaults are kept.
                         if (face3DAngleInfo.num == 1)
                         {
-                            faceInfo.Face3DStatus = (int)Marshal.PtrToStructure(face3DAngleInfo.status + (0 * Marshal.SizeOf(typeof(int))), typeof(int));
-                            faceInfo.Face3DRoll = (float)Marshal.PtrToStructure(face3DAngleInfo.roll + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
-                            faceInfo.Face3DYaw = (float)Marshal.PtrToStructure(face3DAngleInfo.yaw + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
-                            faceInfo.Face3DPitch = (float)Marshal.PtrToStructure(face3DAngleInfo.pitch + (0 * Marshal.SizeOf(typeof(float))), typeof(float));
+                            faceInfo.Face3DStatus = (int)Marshal.PtrToStructure(face3DAngleInfo.status, typeof(int));
+                            faceInfo.Face3DRoll = (float)Marshal.PtrToStructure(face3DAngleInfo.roll, typeof(float));
+                            faceInfo.Face3DYaw = (float)Marshal.PtrToStructure(face3DAngleInfo.yaw, typeof(float));
+                            faceInfo.Face3DPitch = (float)Marshal.PtrToStructure(face3DAngleInfo.pitch, typeof(float));
                         }
                         //6.人脸特征检测
                         Byte[] featureByte = null;

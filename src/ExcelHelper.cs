@@ -266,7 +266,7 @@ namespace FENRODOR.XF.Core.Utility
             {
                 if (dtExcel != null)
                 {
-                    var workbook = new NPOI.HSSF.UserModel.HSSFWorkbook();
+                    var workbook = new HSSFWorkbook();
                     // Excel_MaxRow leaves one row of each sheet for the header, since the old
                     // format allows 65536 rows.
                     if (dtExcel.Rows.Count < Excel_MaxRow)
@@ -406,7 +406,7 @@ namespace FENRODOR.XF.Core.Utility
         private static bool IsMergeCell(ISheet iSheet, ICell iCell, out int rowSpan, out int columnSpan)
         {
             // Reduces the detailed overload's result to just the row and column spans.
-            NpoiDimension result = new NpoiDimension();
+            NpoiDimension result;
             bool isMerge = IsMergeCell(iSheet, iCell.RowIndex, iCell.ColumnIndex, out result);
             rowSpan = result.RowSpan;
             columnSpan = result.ColumnSpan;

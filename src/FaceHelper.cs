@@ -2,6 +2,7 @@ using FENRODOR.XF.Core.Utility.Sdk;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace FENRODOR.XF.Core.Utility
 {
@@ -19,8 +20,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns>人脸特征</returns>
         public static byte[] GetFaceFeature(string appId, string sdkKey, byte[] bytePhoto)
         {
-            decimal faceRatio = default(decimal);
-            return FaceHelper.GetFaceFeature(appId, sdkKey, bytePhoto, out faceRatio);
+            return GetFaceFeature(appId, sdkKey, bytePhoto, out _);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace FENRODOR.XF.Core.Utility
                             // FeatureBytes already holds the managed bytes.
                             if (faceInfo.FeatureIntPtr != IntPtr.Zero)//释放
                             {
-                                System.Runtime.InteropServices.Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
+                                Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
                             }
                             ARCHelper.UninitEngine(pImgEngine);//注销引擎
                             decimal photoSize = width * height;
@@ -69,7 +69,7 @@ namespace FENRODOR.XF.Core.Utility
                         {
                             if (faceInfo != null && faceInfo.FeatureIntPtr != IntPtr.Zero)//释放
                             {
-                                System.Runtime.InteropServices.Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
+                                Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
                             }
                             ARCHelper.UninitEngine(pImgEngine);//注销引擎
                         }
@@ -123,7 +123,7 @@ namespace FENRODOR.XF.Core.Utility
                             }
                             if (faceInfo.FeatureIntPtr != IntPtr.Zero)//释放
                             {
-                                System.Runtime.InteropServices.Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
+                                Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
                             }
                             ARCHelper.UninitEngine(pImgEngine);//注销引擎
                             // Results are sorted by score, highest first, and cut to topNum after
@@ -134,7 +134,7 @@ namespace FENRODOR.XF.Core.Utility
                         {
                             if (faceInfo != null && faceInfo.FeatureIntPtr != IntPtr.Zero)//释放
                             {
-                                System.Runtime.InteropServices.Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
+                                Marshal.FreeHGlobal(faceInfo.FeatureIntPtr);
                             }
                             ARCHelper.UninitEngine(pImgEngine);//注销引擎
                         }
@@ -163,11 +163,11 @@ namespace FENRODOR.XF.Core.Utility
                         ARCSDK.ASF_FaceFeature feaFaceFeature = new ARCSDK.ASF_FaceFeature();
                         // Two unmanaged blocks are allocated per entry, the feature bytes and the
                         // struct pointing to them, and FreeFaceFeature releases both.
-                        feaFaceFeature.feature = System.Runtime.InteropServices.Marshal.AllocHGlobal(item.Value.Length);
-                        System.Runtime.InteropServices.Marshal.Copy(item.Value, 0, feaFaceFeature.feature, item.Value.Length);
+                        feaFaceFeature.feature = Marshal.AllocHGlobal(item.Value.Length);
+                        Marshal.Copy(item.Value, 0, feaFaceFeature.feature, item.Value.Length);
                         feaFaceFeature.featureSize = item.Value.Length;
-                        IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(typeof(ARCSDK.ASF_FaceFeature)));
-                        System.Runtime.InteropServices.Marshal.StructureToPtr(feaFaceFeature, intPtr, false);
+                        IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ARCSDK.ASF_FaceFeature)));
+                        Marshal.StructureToPtr(feaFaceFeature, intPtr, false);
                         dic.Add(item.Key, intPtr);
                     }
                 }
@@ -188,14 +188,14 @@ namespace FENRODOR.XF.Core.Utility
                 {
                     try
                     {
-                        ARCSDK.ASF_FaceFeature feaFaceFeature = (ARCSDK.ASF_FaceFeature)System.Runtime.InteropServices.Marshal.PtrToStructure(item.Value, typeof(ARCSDK.ASF_FaceFeature));
+                        ARCSDK.ASF_FaceFeature feaFaceFeature = (ARCSDK.ASF_FaceFeature)Marshal.PtrToStructure(item.Value, typeof(ARCSDK.ASF_FaceFeature));
                         if (feaFaceFeature.feature != IntPtr.Zero)//释放
                         {
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(feaFaceFeature.feature);
+                            Marshal.FreeHGlobal(feaFaceFeature.feature);
                         }
                         // The struct block is freed after the feature block it points to, since
                         // the pointer is read from it first.
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(item.Value);
+                        Marshal.FreeHGlobal(item.Value);
                     }
                     catch { }
                 }

@@ -34,8 +34,8 @@ namespace FENRODOR.XF.Core.Utility
                 // The sign is the MD5 of appKey, secret and timestamp joined in exactly that
                 // order. The same requestTime string must go into both the sign and the query, so
                 // it is computed once and reused.
-                string sign = new MD5Helper().Encrypt((appKey + requestSecret + requestTime));//获取请求的md5值
-                string resultResponse = RequestHelper.GetUrl((requestUri + $"?appKey={appKey}&requestTime={requestTime}&sfzh={idCard}&sign={sign}"), null, requestTimeout, "UTF-8", false);
+                string sign = new MD5Helper().Encrypt(appKey + requestSecret + requestTime);//获取请求的md5值
+                string resultResponse = RequestHelper.GetUrl(requestUri + $"?appKey={appKey}&requestTime={requestTime}&sfzh={idCard}&sign={sign}", null, requestTimeout, "UTF-8", false);
                 //判断是否获取成功
                 if (!string.IsNullOrEmpty(resultResponse))
                 {

@@ -31,24 +31,20 @@ namespace FENRODOR.XF.Core.Utility
                     && !string.IsNullOrEmpty(healthCode.HealthCode))
                 {
                     List<VaccineInoculationEntity> vaccineInoculation = GetVaccineInoculationByDSJ(requestUrl, appKey, requestSecret, idCard, out errorCode, requestTimeout);
-                    string criticalPerson = healthCode.HealthCode;
-                    string criticalPersonReason = string.Empty;
-                    int travelCode = 0;
-                    string passCity = string.Empty;
                     string nucleicAcidName = nucleicAcid != null ? nucleicAcid.NucleicAcidName : string.Empty;
                     DateTime? nucleicAcidTime = nucleicAcid?.NucleicAcidTime;
                     string nucleicAcidResult = nucleicAcid != null ? nucleicAcid.NucleicAcidResult : string.Empty;
                     int vaccinationNum = vaccineInoculation != null ? vaccineInoculation.Count : 0;
-                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationTime : (DateTime?)null;
-                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationSite : string.Empty;
+                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationTime : null;
+                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationSite : string.Empty;
                     return new HealthInfoEntity()
                     {
                         IDCard = idCard,
                         RealName = healthCode.RealName,
-                        HealthCode = criticalPerson,
-                        HealthCodeReason = criticalPersonReason,
-                        TravelCode = travelCode,
-                        PassCity = passCity,
+                        HealthCode = healthCode.HealthCode,
+                        HealthCodeReason = string.Empty,
+                        TravelCode = 0,
+                        PassCity = string.Empty,
                         NucleicAcidName = nucleicAcidName,
                         NucleicAcidTime = nucleicAcidTime,
                         NucleicAcidResult = nucleicAcidResult,
@@ -75,24 +71,20 @@ namespace FENRODOR.XF.Core.Utility
                 {
                     NucleicAcidEntity nucleicAcid = GetNucleicAcidByDSJ(requestUrl, appKey, requestSecret, healthCode.IDCard, out errorCode, requestTimeout);
                     List<VaccineInoculationEntity> vaccineInoculation = GetVaccineInoculationByDSJ(requestUrl, appKey, requestSecret, healthCode.IDCard, out errorCode, requestTimeout);
-                    string criticalPerson = healthCode.HealthCode;
-                    string criticalPersonReason = string.Empty;
-                    int travelCode = 0;
-                    string passCity = string.Empty;
                     string nucleicAcidName = nucleicAcid != null ? nucleicAcid.NucleicAcidName : string.Empty;
                     DateTime? nucleicAcidTime = nucleicAcid?.NucleicAcidTime;
                     string nucleicAcidResult = nucleicAcid != null ? nucleicAcid.NucleicAcidResult : string.Empty;
                     int vaccinationNum = vaccineInoculation != null ? vaccineInoculation.Count : 0;
-                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationTime : (DateTime?)null;
-                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationSite : string.Empty;
+                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationTime : null;
+                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationSite : string.Empty;
                     return new HealthInfoEntity()
                     {
                         IDCard = !string.IsNullOrEmpty(healthCode.IDCard) ? healthCode.IDCard.ToUpper() : string.Empty,
                         RealName = healthCode.RealName,
-                        HealthCode = criticalPerson,
-                        HealthCodeReason = criticalPersonReason,
-                        TravelCode = travelCode,
-                        PassCity = passCity,
+                        HealthCode = healthCode.HealthCode,
+                        HealthCodeReason = string.Empty,
+                        TravelCode = 0,
+                        PassCity = string.Empty,
                         NucleicAcidName = nucleicAcidName,
                         NucleicAcidTime = nucleicAcidTime,
                         NucleicAcidResult = nucleicAcidResult,
@@ -119,24 +111,20 @@ namespace FENRODOR.XF.Core.Utility
                 {
                     NucleicAcidEntity nucleicAcid = GetNucleicAcidByDSJ(requestUrl, appKey, requestSecret, healthCode.IDCard, out errorCode, requestTimeout);
                     List<VaccineInoculationEntity> vaccineInoculation = GetVaccineInoculationByDSJ(requestUrl, appKey, requestSecret, healthCode.IDCard, out errorCode, requestTimeout);
-                    string criticalPerson = healthCode.HealthCode;
-                    string criticalPersonReason = string.Empty;
-                    int travelCode = 0;
-                    string passCity = string.Empty;
                     string nucleicAcidName = nucleicAcid != null ? nucleicAcid.NucleicAcidName : string.Empty;
                     DateTime? nucleicAcidTime = nucleicAcid?.NucleicAcidTime;
                     string nucleicAcidResult = nucleicAcid != null ? nucleicAcid.NucleicAcidResult : string.Empty;
                     int vaccinationNum = vaccineInoculation != null ? vaccineInoculation.Count : 0;
-                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationTime : (DateTime?)null;
-                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[(vaccinationNum - 1)].VaccinationSite : string.Empty;
+                    DateTime? vaccinationTime = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationTime : null;
+                    string vaccinationSite = vaccineInoculation != null && vaccineInoculation.Count > 0 ? vaccineInoculation[vaccinationNum - 1].VaccinationSite : string.Empty;
                     return new HealthInfoEntity()
                     {
                         IDCard = !string.IsNullOrEmpty(healthCode.IDCard) ? healthCode.IDCard.ToUpper() : string.Empty,
                         RealName = healthCode.RealName,
-                        HealthCode = criticalPerson,
-                        HealthCodeReason = criticalPersonReason,
-                        TravelCode = travelCode,
-                        PassCity = passCity,
+                        HealthCode = healthCode.HealthCode,
+                        HealthCodeReason = string.Empty,
+                        TravelCode = 0,
+                        PassCity = string.Empty,
                         NucleicAcidName = nucleicAcidName,
                         NucleicAcidTime = nucleicAcidTime,
                         NucleicAcidResult = nucleicAcidResult,

@@ -1,4 +1,3 @@
-using FENRODOR.XF.Core.Utility;
 using System;
 using System.Text;
 
@@ -17,7 +16,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <param name="qrCode">"随申码"，申城查验的健康码</param>
         /// <param name="requestTimeout">请求超时设置</param>
         /// <returns></returns>
-        public static HealthHelper.HealthInfoEntity GetHealthInfoForQRCodeByWSJ(string requestUrl, string appKey, string qrCode, int requestTimeout = 2000)
+        public static HealthInfoEntity GetHealthInfoForQRCodeByWSJ(string requestUrl, string appKey, string qrCode, int requestTimeout = 2000)
         {
             // If any of the three arguments is null or empty, no request is sent and null is
             // returned without a warning.
@@ -26,7 +25,7 @@ namespace FENRODOR.XF.Core.Utility
                 string fullUrl = $"{requestUrl}/docking/getIdentityInfo";
                 // The timestamp goes into both the sign and the request body, so it is computed
                 // once and reused to keep the two equal.
-                string timestamp = DateHelper.DateTimeToUnixTimestamp(System.DateTime.Now, true).ToString();
+                string timestamp = DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true).ToString();
                 // The signature is the MD5 of appKey, qrCode and timestamp joined in that order
                 // with no separator, then upper-cased; changing the order or the case gives a
                 // different sign.
@@ -94,7 +93,7 @@ namespace FENRODOR.XF.Core.Utility
                             {
                                 // Only a recognised code colour produces a result; every other
                                 // path ends in the null return.
-                                return new HealthHelper.HealthInfoEntity()
+                                return new HealthInfoEntity()
                                 {
                                     IDCard = JsonHelper.GetString(dataDynamic, "personNumber").ToUpper(),
                                     RealName = JsonHelper.GetString(dataDynamic, "name"),

@@ -149,10 +149,8 @@ namespace FENRODOR.XF.Core.Utility
                 // Rounds to two places with halves going away from zero, so 2.345 gives 2.35 and
                 // -2.345 gives -2.35. The default rounding mode would give 2.34. The default value
                 // is returned without rounding.
-                decimal result =
-                    dynJson != null && dynJson[keyName] != null && !string.IsNullOrEmpty((string)dynJson[keyName]) ?
+                return dynJson != null && dynJson[keyName] != null && !string.IsNullOrEmpty((string)dynJson[keyName]) ?
                     Math.Round((decimal)dynJson[keyName], 2, MidpointRounding.AwayFromZero) : defaultValue;
-                return result;
             }
             catch
             {

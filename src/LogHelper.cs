@@ -8,38 +8,38 @@ namespace FENRODOR.XF.Core.Utility
 	/// </summary>
 	public sealed class LogHelper
 	{
-		private readonly static NLog.Logger Logger;
+		private readonly static Logger Logger;
 
 		static LogHelper()
 		{
 			// GetCurrentClassLogger names the logger after LogHelper, so entries show this class
 			// rather than the caller.
-			LogHelper.Logger = LogManager.GetCurrentClassLogger();
+			Logger = LogManager.GetCurrentClassLogger();
 		}
 
 		public static void Trace<T>(T value)
 		{
-			LogHelper.Logger.Trace<T>(value);
+			Logger.Trace<T>(value);
 		}
 
 		public static void Debug<T>(T value)
 		{
-			LogHelper.Logger.Debug<T>(value);
+			Logger.Debug<T>(value);
 		}
 
 		public static void Info<T>(T value)
 		{
-			LogHelper.Logger.Info<T>(value);
+			Logger.Info<T>(value);
 		}
 
 		public static void Warn<T>(T t)
 		{
-			LogHelper.Logger.Warn<T>(t);
+			Logger.Warn<T>(t);
 		}
 
 		public static void Error<T>(T value)
 		{
-			LogHelper.Logger.Error<T>(value);
+			Logger.Error<T>(value);
 		}
 	}
 }

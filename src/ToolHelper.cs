@@ -24,7 +24,7 @@ namespace FENRODOR.XF.Core.Utility
         {
             string strValue = string.Empty;
             int count = 0;
-            MatchCollection mc = new System.Text.RegularExpressions.Regex(@"@\w+").Matches(strSql);
+            MatchCollection mc = new Regex(@"@\w+").Matches(strSql);
             for (int i = 0; i < mc.Count; i++)
             {
                 if (dicQueryPar.TryGetValue(mc[i].Value.Replace("@", string.Empty), out strValue))
@@ -396,7 +396,7 @@ namespace FENRODOR.XF.Core.Utility
         {
             try
             {
-                return ByteHelper.BytesToHexString(ToolHelper.CardNoToBytes(cardNo, isReverse == false));
+                return ByteHelper.BytesToHexString(CardNoToBytes(cardNo, isReverse == false));
             }
             catch
             {
@@ -412,7 +412,7 @@ namespace FENRODOR.XF.Core.Utility
         public static UInt64 ChangeC6CardNo(UInt64 cardNo, bool repairZero)
         {
             byte[] bytesResult = null;
-            byte[] bytesCardNo = ToolHelper.CardNoToBytes(cardNo, false);
+            byte[] bytesCardNo = CardNoToBytes(cardNo, false);
             if (repairZero && bytesCardNo.Length < 4)
             {
                 bytesResult = new byte[4];
@@ -431,7 +431,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <returns></returns>
         public static UInt64 ChangeMJCardNo(UInt64 cardNo)
         {
-            byte[] bytesCardNo = ToolHelper.CardNoToBytes(cardNo, false);
+            byte[] bytesCardNo = CardNoToBytes(cardNo, false);
             if (bytesCardNo.Length == 4)
             {
                 byte[] bytesResult = new byte[bytesCardNo.Length - 1];

@@ -346,7 +346,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <summary>
         /// 设置
         /// </summary>
-        public void SetValue(string key, System.Object value)
+        public void SetValue(string key, object value)
         {
             this.sortedDictionary[key] = value;
         }
@@ -354,7 +354,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <summary>
         /// 获取
         /// </summary>
-        public System.Object GetValue(string key)
+        public object GetValue(string key)
         {
             object result = null;
             this.sortedDictionary.TryGetValue(key, out result);
@@ -423,7 +423,7 @@ namespace FENRODOR.XF.Core.Utility
             // The signature covers every non-empty field except "sign" in ordinal key order, so it
             // must be created after all other fields are set; any field set afterwards would not
             // be covered and the gateway would reject the request.
-            using (System.Security.Cryptography.SHA1 signType = System.Security.Cryptography.SHA1.Create())
+            using (SHA1 signType = SHA1.Create())
             {
                 // The Base64 signature is kept as it is; ToKeyValue URL-encodes it with every other
                 // value when the fields are posted.
