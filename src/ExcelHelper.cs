@@ -132,7 +132,7 @@ namespace FENRODOR.XF.Core.Utility
                     // hence the <= bound.
                     for (int j = sheet.FirstRowNum + 1; j <= sheet.LastRowNum; j++)
                     {
-                        bool flag = false;
+                        bool hasValue = false;
                         IRow row = sheet.GetRow(j);
                         if (row == null)
                         {
@@ -147,14 +147,14 @@ namespace FENRODOR.XF.Core.Utility
                             {
                                 if (!string.IsNullOrEmpty(row.GetCell(k).ToString()))
                                 {
-                                    flag = true;
+                                    hasValue = true;
                                 }
                                 dataRow[k - firstRow.FirstCellNum] = row.GetCell(k).ToString();
                             }
                         }
                         // Rows whose cells are all absent or blank are dropped, so the table can
                         // have fewer rows than the sheet.
-                        if (flag)
+                        if (hasValue)
                         {
                             dt.Rows.Add(dataRow);
                         }
@@ -212,18 +212,18 @@ namespace FENRODOR.XF.Core.Utility
                         // skipped.
                         for (int i = 0; i <= worksheet.Dimension.End.Row; i++)
                         {
-                            bool flag = false;
+                            bool hasValue = false;
                             DataRow dataRow = dt.NewRow();
                             foreach (ExcelRangeBase cell in worksheet.Cells[i + 2, 1, i + 2, worksheet.Dimension.End.Column])
                             {
                                 if (!string.IsNullOrEmpty(cell.Text))
                                 {
-                                    flag = true;
+                                    hasValue = true;
                                 }
                                 // Sheet columns are 1-based while DataRow indexes are 0-based.
                                 dataRow[cell.Start.Column - 1] = cell.Text;
                             }
-                            if (flag)
+                            if (hasValue)
                             {
                                 dt.Rows.Add(dataRow);
                             }

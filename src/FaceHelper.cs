@@ -160,14 +160,14 @@ namespace FENRODOR.XF.Core.Utility
                     // silently.
                     if (!string.IsNullOrEmpty(item.Key) && item.Value != null && item.Value.Length == 1032)
                     {
-                        ARCSDK.ASF_FaceFeature feaFaceFeature = new ARCSDK.ASF_FaceFeature();
+                        ARCSDK.ASF_FaceFeature faceFeature = new ARCSDK.ASF_FaceFeature();
                         // Two unmanaged blocks are allocated per entry, the feature bytes and the
                         // struct pointing to them, and FreeFaceFeature releases both.
-                        feaFaceFeature.feature = Marshal.AllocHGlobal(item.Value.Length);
-                        Marshal.Copy(item.Value, 0, feaFaceFeature.feature, item.Value.Length);
-                        feaFaceFeature.featureSize = item.Value.Length;
+                        faceFeature.feature = Marshal.AllocHGlobal(item.Value.Length);
+                        Marshal.Copy(item.Value, 0, faceFeature.feature, item.Value.Length);
+                        faceFeature.featureSize = item.Value.Length;
                         IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ARCSDK.ASF_FaceFeature)));
-                        Marshal.StructureToPtr(feaFaceFeature, intPtr, false);
+                        Marshal.StructureToPtr(faceFeature, intPtr, false);
                         dic.Add(item.Key, intPtr);
                     }
                 }
@@ -188,10 +188,10 @@ namespace FENRODOR.XF.Core.Utility
                 {
                     try
                     {
-                        ARCSDK.ASF_FaceFeature feaFaceFeature = (ARCSDK.ASF_FaceFeature)Marshal.PtrToStructure(item.Value, typeof(ARCSDK.ASF_FaceFeature));
-                        if (feaFaceFeature.feature != IntPtr.Zero)//释放
+                        ARCSDK.ASF_FaceFeature faceFeature = (ARCSDK.ASF_FaceFeature)Marshal.PtrToStructure(item.Value, typeof(ARCSDK.ASF_FaceFeature));
+                        if (faceFeature.feature != IntPtr.Zero)//释放
                         {
-                            Marshal.FreeHGlobal(feaFaceFeature.feature);
+                            Marshal.FreeHGlobal(faceFeature.feature);
                         }
                         // The struct block is freed after the feature block it points to, since
                         // the pointer is read from it first.

@@ -274,12 +274,12 @@ namespace FENRODOR.XF.Core.Utility
         /// </summary>
         private static string GetUrlFromFileServer(string fileUrl, string desIv, string desKey, string md5Key, string systemType, string operationType, string filePath)
         {
-            var layDesHelper = new DESHelper(desIv, desKey);
-            var pSystemType = layDesHelper.Encrypt(systemType);
-            var pOperationType = layDesHelper.Encrypt(operationType);
-            var pFilePath = layDesHelper.Encrypt(filePath);
+            var desHelper = new DESHelper(desIv, desKey);
+            var pSystemType = desHelper.Encrypt(systemType);
+            var pOperationType = desHelper.Encrypt(operationType);
+            var pFilePath = desHelper.Encrypt(filePath);
             var pTimestamp = DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true).ToString();
-            var pTimestampStr = layDesHelper.Encrypt(pTimestamp);
+            var pTimestampStr = desHelper.Encrypt(pTimestamp);
             var md5Str = new MD5Helper(md5Key).Encrypt(pSystemType + pOperationType + pFilePath + pTimestampStr);
             return string.Format("{0}?SystemType={1}&OperationType={2}&FilePath={3}&Sign={4}&TimeStamp={5}", fileUrl, HttpUtility.UrlEncode(pSystemType), HttpUtility.UrlEncode(pOperationType), HttpUtility.UrlEncode(pFilePath), HttpUtility.UrlEncode(md5Str), HttpUtility.UrlEncode(pTimestampStr));
         }

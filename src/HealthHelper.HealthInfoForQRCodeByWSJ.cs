@@ -61,14 +61,14 @@ namespace FENRODOR.XF.Core.Utility
 
                             // 健康结果
                             string healthCodeReason = JsonHelper.GetString(dataDynamic, "redCodeReason").Replace("null", string.Empty);
-                            string healthResult = JsonHelper.GetString(dataDynamic, "isReachRiskArea");
+                            string reachRiskArea = JsonHelper.GetString(dataDynamic, "isReachRiskArea");
                             // The risk flag is mapped to a number: "1" gives 10, "2" gives 20, and
                             // any other value, missing included, gives 0, so 0 cannot tell "no
                             // risk" apart from an unknown value.
-                            int healthResultNum = healthResult == "1" ? 10 : (healthResult == "2" ? 20 : 0);
+                            int travelCode = reachRiskArea == "1" ? 10 : (reachRiskArea == "2" ? 20 : 0);
 
                             // 途经城市
-                            string passHealthCity = JsonHelper.GetString(dataDynamic, "passCity");
+                            string passCity = JsonHelper.GetString(dataDynamic, "passCity");
 
                             // 核酸检测(机构)
                             string nucleicAcidUnitName = JsonHelper.GetString(dataDynamic, "nucleicAcidUnitName");
@@ -99,8 +99,8 @@ namespace FENRODOR.XF.Core.Utility
                                     RealName = JsonHelper.GetString(dataDynamic, "name"),
                                     HealthCode = healthCode,
                                     HealthCodeReason = healthCodeReason,
-                                    TravelCode = healthResultNum,
-                                    PassCity = passHealthCity,
+                                    TravelCode = travelCode,
+                                    PassCity = passCity,
                                     NucleicAcidName = nucleicAcidUnitName,
                                     NucleicAcidTime = nucleicAcidDateTime,
                                     NucleicAcidResult = nucleicAcidResult,

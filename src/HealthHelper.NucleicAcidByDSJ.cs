@@ -27,24 +27,24 @@ namespace FENRODOR.XF.Core.Utility
                 // and the logs show this form.
                 idCard = idCard.ToUpper();
                 var url = requestUrl + "/gateway/api/001003001/dataSharing/8fGO7c2lb5S13Q0a.htm";
-                var times = DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true).ToString();
+                var requestTime = DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true).ToString();
                 // The sign is the MD5 of appKey, secret and timestamp joined with no separator,
-                // and the same times string is sent as requestTime so the gateway can rebuild it.
-                var sign = new MD5Helper().Encrypt(appKey + requestSecret + times);
+                // and the same requestTime string is sent in the query so the gateway can rebuild it.
+                var sign = new MD5Helper().Encrypt(appKey + requestSecret + requestTime);
                 // The ID number goes into the query string unencoded.
-                var reason = RequestHelper.GetUrl(url + "?appKey=" + appKey + "&requestTime=" + times + "&idcardNo=" + idCard + "&sign=" + sign, null, requestTimeout, "UTF-8", false);
+                var response = RequestHelper.GetUrl(url + "?appKey=" + appKey + "&requestTime=" + requestTime + "&idcardNo=" + idCard + "&sign=" + sign, null, requestTimeout, "UTF-8", false);
                 // An empty response likewise returns null without a log entry.
-                if (!string.IsNullOrEmpty(reason))
+                if (!string.IsNullOrEmpty(response))
                 {
-                    dynamic obj = JsonHelper.Deserialize<object>(reason);
+                    dynamic obj = JsonHelper.Deserialize<object>(response);
                     if (obj != null && JsonHelper.GetString(obj, "code") == "00")
                     {
-                        dynamic callback = JsonHelper.GetDynamic(JsonHelper.GetDynamic(obj, "datas"), "data");
-                        if (callback != null)
+                        dynamic data = JsonHelper.GetDynamic(JsonHelper.GetDynamic(obj, "datas"), "data");
+                        if (data != null)
                         {
-                            string name = JsonHelper.GetString(callback, "jgmc");
-                            DateTime? nucleicAcidTime = JsonHelper.GetDateTime(callback, "checktime");
-                            string result = JsonHelper.GetString(callback, "result");
+                            string name = JsonHelper.GetString(data, "jgmc");
+                            DateTime? nucleicAcidTime = JsonHelper.GetDateTime(data, "checktime");
+                            string result = JsonHelper.GetString(data, "result");
                             // All three fields must be present, otherwise the record is logged and
                             // null is returned.
                             if (!string.IsNullOrEmpty(name) && nucleicAcidTime != null && !string.IsNullOrEmpty(result))
@@ -53,12 +53,12 @@ namespace FENRODOR.XF.Core.Utility
                             }
                             else
                             {
-                                LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                                LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, response));
                             }
                         }
                         else
                         {
-                            LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                            LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, response));
                         }
                     }
                     else
@@ -66,7 +66,7 @@ namespace FENRODOR.XF.Core.Utility
                         // Reached also when obj is null, so errorCode may stay empty; only this
                         // branch sets it, other failures leave it empty.
                         errorCode = JsonHelper.GetString(obj, "code");
-                        LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, reason));
+                        LogHelper.Warn(string.Format("获取核酸检测时失败 || {0} || {1}", idCard, response));
                     }
                 }
             }

@@ -53,12 +53,12 @@ namespace FENRODOR.XF.Core.Utility
                     {
                         // The datas field is itself a JSON string, so it is parsed a second time
                         // before its inner code is read.
-                        dynamic resultListStr = JsonHelper.Deserialize<object>(JsonHelper.GetString(jsonObj, "datas"));
-                        if (resultListStr != null && JsonHelper.GetInt(resultListStr, "code") == 200 && JsonHelper.GetDynamic(resultListStr, "data") != null)
+                        dynamic datas = JsonHelper.Deserialize<object>(JsonHelper.GetString(jsonObj, "datas"));
+                        if (datas != null && JsonHelper.GetInt(datas, "code") == 200 && JsonHelper.GetDynamic(datas, "data") != null)
                         {
-                            if (JsonHelper.GetString(JsonHelper.GetDynamic(resultListStr, "data"), "status") == "1" && JsonHelper.GetString(JsonHelper.GetDynamic(resultListStr, "data"), "code") == "00")
+                            if (JsonHelper.GetString(JsonHelper.GetDynamic(datas, "data"), "status") == "1" && JsonHelper.GetString(JsonHelper.GetDynamic(datas, "data"), "code") == "00")
                             {
-                                dynamic codeResult = JsonHelper.GetDynamic(JsonHelper.GetDynamic(resultListStr, "data"), "result");
+                                dynamic codeResult = JsonHelper.GetDynamic(JsonHelper.GetDynamic(datas, "data"), "result");
                                 if (codeResult != null)
                                 {
                                     // Gateway values 1, 2 and 3 map to 10, 20 and 30; any other

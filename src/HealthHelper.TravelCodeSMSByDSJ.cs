@@ -42,19 +42,19 @@ namespace FENRODOR.XF.Core.Utility
                 string result = RequestHelper.GetUrl(cellRequestUrl + string.Format("?appKey={0}&requestTime={1}&phone={2}&queryId={3}&sendTime={4}&secert={5}&sign={6}", appKey, requestTime, phoneNum, Guid.NewGuid().ToString("N"), sendTime, secert, apiSign), null, requestTimeout, "UTF-8", false);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    dynamic dypc = JsonHelper.Deserialize<dynamic>(result);//转为DYNAMIC
+                    dynamic jsonObj = JsonHelper.Deserialize<dynamic>(result);//转为DYNAMIC
                     // The reply is nested: the outer code must be "00" and "datas" holds a second
                     // JSON string that is parsed again below.
-                    if (dypc != null && JsonHelper.GetString(dypc, "code") == "00" && !string.IsNullOrEmpty(JsonHelper.GetString(dypc, "datas")))
+                    if (jsonObj != null && JsonHelper.GetString(jsonObj, "code") == "00" && !string.IsNullOrEmpty(JsonHelper.GetString(jsonObj, "datas")))
                     {
-                        var data = JsonHelper.Deserialize<dynamic>(JsonHelper.GetString(dypc, "datas"));//新冠航信行程码返回实体
+                        var data = JsonHelper.Deserialize<dynamic>(JsonHelper.GetString(jsonObj, "datas"));//新冠航信行程码返回实体
                         if (data != null && JsonHelper.GetInt(data, "code") == 200 && JsonHelper.GetDynamic(data, "data") != null)
                         {
                             // Success needs both inner data.status "1" and data.code "00";
                             // otherwise errorDesc is reported, falling back to the default text.
-                            bool suSucceed = JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "status") == "1" && JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "code") == "00";
-                            errorMessage = suSucceed ? string.Empty : JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "errorDesc", "发送失败请重试");
-                            return suSucceed;
+                            bool isSucceed = JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "status") == "1" && JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "code") == "00";
+                            errorMessage = isSucceed ? string.Empty : JsonHelper.GetString(JsonHelper.GetDynamic(data, "data"), "errorDesc", "发送失败请重试");
+                            return isSucceed;
                         }
 
                         // An inner reply without code 200 or data is logged but keeps the default
@@ -63,7 +63,7 @@ namespace FENRODOR.XF.Core.Utility
                     }
                     else
                     {
-                        errorCode = JsonHelper.GetString(dypc, "code");
+                        errorCode = JsonHelper.GetString(jsonObj, "code");
                         LogHelper.Warn(string.Format("获取行程码时失败 || {0} || {1}", phoneNum, result));
                     }
                 }

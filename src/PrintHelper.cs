@@ -94,11 +94,11 @@ namespace FENRODOR.XF.Core.Utility
         private static string CreateSign(SortedDictionary<string, string> sortedDictionary, string apiKey, string machineKey)
         {
             StringBuilder encryptTemp = new StringBuilder();
-            foreach (var dt in sortedDictionary)
+            foreach (var pair in sortedDictionary)
             {
                 // Keys and values are joined with no separators in key order, e.g.
                 // machine_codeM1partnerP1time1700000000.
-                encryptTemp.Append(dt.Key).Append(dt.Value);
+                encryptTemp.Append(pair.Key).Append(pair.Value);
             }
             // The signature is the uppercase MD5 of apiKey, the joined pairs and the printer key,
             // in that order.

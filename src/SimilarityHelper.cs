@@ -85,17 +85,17 @@ namespace FENRODOR.XF.Core.Utility
                 intlist2.Add(list2.Count(o => o == item));
             }
 
-            double num1 = 0, num2 = 0, num3 = 0;
+            double dotProduct = 0, squareSum1 = 0, squareSum2 = 0;
             for (int i = 0; i < intlist1.Count(); i++)
             {
-                num1 += intlist1[i] * intlist2[i];
-                num2 += Math.Pow(intlist1[i], 2);
-                num3 += Math.Pow(intlist2[i], 2);
+                dotProduct += intlist1[i] * intlist2[i];
+                squareSum1 += Math.Pow(intlist1[i], 2);
+                squareSum2 += Math.Pow(intlist2[i], 2);
             }
 
             // Both strings are non-empty here, so neither norm is zero; counts are non-negative,
             // so the result lies in [0,1].
-            return num1 / (Math.Sqrt(num2) * Math.Sqrt(num3));
+            return dotProduct / (Math.Sqrt(squareSum1) * Math.Sqrt(squareSum2));
         }
 
         /// <summary>
@@ -122,11 +122,11 @@ namespace FENRODOR.XF.Core.Utility
         {
             // Similarity is 1 minus distance over the longer length: "kitten" and "sitting" have
             // distance 3, max 7, giving 4/7 ≈ 0.571.
-            int num1 = LevenshteinDistance(str1, str2);
-            double num2 = Math.Max(str1.Length, str2.Length);
+            int distance = LevenshteinDistance(str1, str2);
+            double maxLength = Math.Max(str1.Length, str2.Length);
 
             // Two empty strings are equal: similarity 1.
-            return num2 == 0 ? 1 : (num2 - num1) / num2;
+            return maxLength == 0 ? 1 : (maxLength - distance) / maxLength;
         }
 
         /// <summary>
