@@ -15,7 +15,7 @@ namespace FENRODOR.XF.Core.Utility
         /// <summary>
         /// IMAGE图像检测模式
         /// </summary>
-        private const uint DetectModeImage = uint.MaxValue;
+        private const uint DetectModeImage = ARCSDK.DetectionMode.ASF_DETECT_MODE_IMAGE;
         /// <summary>
         /// 调用成功返回值
         /// </summary>
@@ -23,19 +23,19 @@ namespace FENRODOR.XF.Core.Utility
         /// <summary>
         /// 图像格式 BGR24
         /// </summary>
-        private const int ImageFormatBgr24 = 513;
+        private const int ImageFormatBgr24 = ARCSDK.ASF_ImagePixelFormat.ASVL_PAF_RGB24_B8G8R8;
         /// <summary>
         /// 年龄检测
         /// </summary>
-        private const int DetectMaskAge = 8;
+        private const int DetectMaskAge = ARCSDK.FaceEngineMask.ASF_AGE;
         /// <summary>
         /// 性别检测
         /// </summary>
-        private const int DetectMaskGender = 16;
+        private const int DetectMaskGender = ARCSDK.FaceEngineMask.ASF_GENDER;
         /// <summary>
         /// 3D角度检测
         /// </summary>
-        private const int DetectMaskFace3DAngle = 32;
+        private const int DetectMaskFace3DAngle = ARCSDK.FaceEngineMask.ASF_FACE3DANGLE;
 
         /// <summary>
         /// 初始化人脸识别引擎
@@ -50,11 +50,10 @@ namespace FENRODOR.XF.Core.Utility
             try
             {
                 IntPtr pEngine = IntPtr.Zero;
-                // These values are compared with uint.MaxValue, which equals DetectModeImage, so
-                // image mode gets the first value and every other mode gets the second.
-                int orientPriority = detectMode == uint.MaxValue ? 1 : 5; //检测脸部的角度优先值 视频模式下 IMAGE检测为0
-                int detectFaceScaleVal = detectMode == uint.MaxValue ? 32 : 16; //人脸最小尺寸 取值范围 [2-32] 1/detectFaceScaleVal Default = 16 值越大检测人脸越小，数值越大越好
-                int combinedMask = detectMode == uint.MaxValue ? 61 : 5;
+                // Image mode gets the first value and every other mode gets the second.
+                int orientPriority = detectMode == DetectModeImage ? ARCSDK.ASF_OrientPriority.ASF_OP_0_ONLY : ARCSDK.ASF_OrientPriority.ASF_OP_0_HIGHER_EXT; //检测脸部的角度优先值 视频模式下 IMAGE检测为0
+                int detectFaceScaleVal = detectMode == DetectModeImage ? 32 : 16; //人脸最小尺寸 取值范围 [2-32] 1/detectFaceScaleVal Default = 16 值越大检测人脸越小，数值越大越好
+                int combinedMask = detectMode == DetectModeImage ? 61 : 5;
                 // The first attempt skips activation; activation is tried only when init fails,
                 // and init then runs once more with the same settings.
                 int resOK = ARCSDK.ASFInitEngine(detectMode, orientPriority, detectFaceScaleVal, detectFaceMaxNum, combinedMask, ref pEngine);

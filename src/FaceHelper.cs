@@ -43,7 +43,7 @@ namespace FENRODOR.XF.Core.Utility
                 bytePhoto = ImageHelper.MakeThumbnail(bytePhoto, ".jpg", 480, 720, "W", out width, out height);
                 if (bytePhoto != null && bytePhoto.Length > 0)
                 {
-                    IntPtr pImgEngine = ARCHelper.InitEngine(appId, sdkKey, uint.MaxValue, 1);//初始化引擎
+                    IntPtr pImgEngine = ARCHelper.InitEngine(appId, sdkKey, ARCSDK.DetectionMode.ASF_DETECT_MODE_IMAGE, 1);//初始化引擎
                     if (pImgEngine != IntPtr.Zero)
                     {
                         ARCSDK.FaceInfo faceInfo = ARCHelper.DetectFaceInfo(pImgEngine, bytePhoto);
@@ -98,7 +98,7 @@ namespace FENRODOR.XF.Core.Utility
                 bytePhoto = ImageHelper.MakeThumbnail(bytePhoto, ".jpg", 480, 720, "W");
                 if (bytePhoto != null && bytePhoto.Length > 0)
                 {
-                    IntPtr pImgEngine = ARCHelper.InitEngine(appId, sdkKey, uint.MaxValue, 1);//初始化引擎
+                    IntPtr pImgEngine = ARCHelper.InitEngine(appId, sdkKey, ARCSDK.DetectionMode.ASF_DETECT_MODE_IMAGE, 1);//初始化引擎
                     if (pImgEngine != IntPtr.Zero)
                     {
                         ARCSDK.FaceInfo faceInfo = ARCHelper.DetectFaceInfo(pImgEngine, bytePhoto);
