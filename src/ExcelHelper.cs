@@ -438,7 +438,6 @@ namespace FENRODOR.XF.Core.Utility
             for (int i = 0; i < iSheet.NumMergedRegions; i++)
             {
                 CellRangeAddress range = iSheet.GetMergedRegion(i);
-                iSheet.IsMergedRegion(range);
                 // The first merged region containing the cell wins; its top-left cell is where the
                 // value is stored.
                 if (rowIndex >= range.FirstRow && range.LastRow >= rowIndex && columnIndex >= range.FirstColumn && range.LastColumn >= columnIndex)

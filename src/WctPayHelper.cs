@@ -37,7 +37,7 @@ namespace FENRODOR.XF.Core.Utility
 				entity.SetValue("noncestr", Guid.NewGuid().ToString("N"));
 				// The helper's value is divided by 1000 and truncated, so the client receives a
 				// whole-number string with no fraction.
-				entity.SetValue("timestamp", Convert.ToInt64(DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true) / 1000).ToString());
+				entity.SetValue("timestamp", (DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true) / 1000).ToString());
 				// The sign must be set last, because it covers every other non-empty field already
 				// in the entity. The "sign" key itself is left out of the signed string.
 				entity.SetValue("sign", entity.CreateSign(apiKey));
@@ -81,7 +81,7 @@ namespace FENRODOR.XF.Core.Utility
 				entity.SetValue("appId", appID);
 				entity.SetValue("package", "prepay_id=" + prepayID);
 				entity.SetValue("nonceStr", Guid.NewGuid().ToString("N"));
-				entity.SetValue("timeStamp", Convert.ToInt64(DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true) / 1000).ToString());
+				entity.SetValue("timeStamp", (DateHelper.DateTimeToUnixTimestamp(DateTime.Now, true) / 1000).ToString());
 				entity.SetValue("signType", "MD5");
 				// The signature goes under "paySign" rather than "sign", so ToUrl includes none of
 				// it. paySign is absent at signing time anyway, because it is set after CreateSign
