@@ -126,7 +126,7 @@ namespace FENRODOR.XF.Core.Utility
                     // matching ignores case.
                     foreach (var item in Process.GetProcesses())
                     {
-                        if (item.ProcessName.ToLower() == processName.ToLower())
+                        if (HasName(item, processName))
                         {
                             // One process that can't be killed doesn't stop the others; the scan
                             // below still finds it and gives false.
@@ -145,7 +145,7 @@ namespace FENRODOR.XF.Core.Utility
                     // True means no process with the name remains.
                     foreach (var item in Process.GetProcesses())
                     {
-                        if (item.ProcessName.ToLower() == processName.ToLower())
+                        if (HasName(item, processName))
                         {
                             return false;
                         }
@@ -160,6 +160,22 @@ namespace FENRODOR.XF.Core.Utility
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// 进程名称是否相同（忽略大小写）；扫描时已退出的进程不算
+        /// </summary>
+        private static bool HasName(Process process, string processName)
+        {
+            try
+            {
+                return process.ProcessName.ToLower() == processName.ToLower();
+            }
+            catch (InvalidOperationException)
+            {
+                // The process exited after the list was taken: it is neither killed nor counted as remaining.
+                return false;
+            }
         }
 
         /// <summary>

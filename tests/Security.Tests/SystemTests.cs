@@ -84,6 +84,36 @@ namespace Security.Tests
                 Assert.True(SystemHelper.KillProcess(name.ToUpper()));
                 Assert.True(sleeper.WaitForExit(5000));
             }
+
+            // Processes that exit while KillProcess scans are passed over.
+            bool churning = true;
+            var churn = new Thread(() =>
+            {
+                while (churning)
+                {
+                    using (Process shortLived = Process.Start("/bin/true"))
+                    {
+                        shortLived.WaitForExit();
+                    }
+                }
+            });
+            churn.Start();
+            try
+            {
+                for (int i = 0; i < 5; i++)
+                {
+                    using (Process sleeper = Process.Start(copy, "30"))
+                    {
+                        Assert.True(SystemHelper.KillProcess(name));
+                        Assert.True(sleeper.WaitForExit(5000));
+                    }
+                }
+            }
+            finally
+            {
+                churning = false;
+                churn.Join();
+            }
             File.Delete(copy);
             Assert.False(SystemHelper.KillProcess(""));
 
