@@ -79,12 +79,6 @@ namespace Security.Tests
             string name = "securitysleep" + Process.GetCurrentProcess().Id;
             string copy = Path.Combine(Path.GetTempPath(), name);
             File.Copy("/bin/sleep", copy, true);
-            using (Process sleeper = Process.Start(copy, "30"))
-            {
-                Assert.True(SystemHelper.KillProcess(name.ToUpper()));
-                Assert.True(sleeper.WaitForExit(5000));
-            }
-
             // Processes that exit while KillProcess scans are passed over.
             bool churning = true;
             var churn = new Thread(() =>
@@ -104,7 +98,7 @@ namespace Security.Tests
                 {
                     using (Process sleeper = Process.Start(copy, "30"))
                     {
-                        Assert.True(SystemHelper.KillProcess(name));
+                        Assert.True(SystemHelper.KillProcess(name.ToUpper()));
                         Assert.True(sleeper.WaitForExit(5000));
                     }
                 }
